@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AnnoPro.AppConfig;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
@@ -207,7 +206,7 @@ namespace AnnoPro
                     }
                     // A line whose reference list equals an earlier one in the same group would
                     // repeat a dimension string, so it is skipped.
-                    var distinctReferences = !previousReferences.Any(prev => LogicService.AreListsEqual(allReferences, prev));
+                    var distinctReferences = !previousReferences.Any(prev => LogicService.AreListsEqual<Reference>(allReferences, prev));
                     if (distinctReferences && (modelLine.GeometryCurve as Line) != null)
                     {
                         DimService.CreateContinuousDimension(doc, activeView, allReferences, (modelLine.GeometryCurve as Line));

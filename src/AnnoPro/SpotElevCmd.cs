@@ -310,7 +310,7 @@ namespace AnnoPro
             // Project each element's 8 BBX corners into view coordinates:
             //   Viewed.X = local Right (screen horizontal)
             //   Viewed.Y = local Up    (screen vertical)
-            //   Viewed.Z = depth along view direction
+            //   Viewed.Z = towards the viewer, so the depth along the view direction is -Z
             var info = new List<(Element elem, double xMin, double xMax,
                                              double yMin, double yMax, double zMin)>();
             foreach (Element e in elems)
@@ -323,7 +323,7 @@ namespace AnnoPro
                 info.Add((e,
                     cr.Min(p => p.X), cr.Max(p => p.X),
                     cr.Min(p => p.Y), cr.Max(p => p.Y),
-                    cr.Min(p => p.Z)));
+                    -cr.Max(p => p.Z)));
             }
 
             // Only walls can occlude other elements.

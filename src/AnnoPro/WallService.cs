@@ -264,7 +264,7 @@ namespace AnnoPro
                     return uiDoc.Document.GetElement(selectedRef.ElementId);
                 }
             }
-            catch (OperationCanceledException)
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
                 // User pressed ESC
                 return null;

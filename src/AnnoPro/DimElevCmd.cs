@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+
+namespace AnnoPro
+{
+    /// <summary>
+    /// Dim Elevation: in an elevation or section, one vertical dimension string per column of the
+    /// walls, floors, doors and windows that the view shows, through the top and bottom faces of
+    /// the column's elements. Columns are seeded from the narrowest element up: an element joins
+    /// the first column whose horizontal extent holds its centre, else it starts a new one; the
+    /// string stands at the middle of that extent, in the view's plane.
+    /// </summary>
+    [Transaction(TransactionMode.Manual)]
+    public class DimElevCmd : IExternalCommand
+    {
+        private static readonly BuiltInCategory[] Categories =
+        {
+            BuiltInCategory.OST_Walls, BuiltInCategory.OST_Floors, BuiltInCategory.OST_Doors, BuiltInCategory.OST_Windows
+        };
+
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            try
+            {
+                Document doc = commandData.Application.ActiveUIDocument.Document;
+                View view = doc.ActiveView;
+
+                if (view.ViewType != ViewType.Elevation && view.ViewType != ViewType.Section)
+                {
+                    TaskDialog.Show("Dim Elevation", "Active view must be an elevation or section.");
+                    return Result.Cancelled;
+                }
+
+                Transform toModel = view.CropBox.Transform;
+                Transform toView = toModel.Inverse;
+                var shown = new FilteredElementCollector(doc, view.Id)
+                    .WherePasses(new ElementMulticategoryFilter(Categories))
+                    .WhereElementIsNotElementType()
+                    .Select(e => (E: e, V: SpotAcrossElevCmd.ViewExtents(e, toView)))
+                    .Where(x => x.V != null)
+                    .OrderBy(x => x.V.Value.Hi.X - x.V.Value.Lo.X);
+
+                // Columns: horizontal extent (X0..X1) of the seed, vertical extent of all members, references
+                var columns = new List<(double X0, double X1, double Y0, double Y1, List<Reference> Refs)>();
+                foreach (var (elem, ext) in shown)
+                {
+                    var refs = new List<Reference>();
+                    SpotAcrossElevCmd.TopBottomRefs(elem, refs, refs);
+                    if (refs.Count == 0) continue;
+
+                    var (lo, hi) = ext.Value;
+                    double cx = (lo.X + hi.X) / 2;
+                    int i = columns.FindIndex(c => cx >= c.X0 && cx <= c.X1);
+                    if (i < 0)
+                    {
+                        columns.Add((lo.X, hi.X, lo.Y, hi.Y, refs));
+                        continue;
+                    }
+                    var col = columns[i];
+                    col.Refs.AddRange(refs);
+                    columns[i] = (col.X0, col.X1, Math.Min(col.Y0, lo.Y), Math.Max(col.Y1, hi.Y), col.Refs);
+                }
+
+                foreach (var col in columns.Where(c => c.Refs.Count >= 2))
+                {
+                    double x = (col.X0 + col.X1) / 2;
+                    Line line = Line.CreateBound(toModel.OfPoint(new XYZ(x, col.Y0, 0)), toModel.OfPoint(new XYZ(x, col.Y1, 0)));
+                    DimService.CreateContinuousDimension(doc, view, col.Refs, line);
+                }
+                return Result.Succeeded;
+            }
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
+            catch (Exception ex) { message = ex.Message; return Result.Failed; }
+        }
+    }
+}
