@@ -116,7 +116,7 @@ public class BatchCommandsTests
         foreach (long view in new long[] { 200, 201 })
         {
             // Dim Region 2 strings, Dim Outer Walls 2 on the south wall and 1 on each other wall.
-            Assert.Equal(7, Of<Dimension>(doc, view).Count(d => d.Id.Value > 98));
+            Assert.Equal(7, Of<Dimension>(doc, view).Count(d => d.Id.Value > 98 && d is not SpotDimension));
             Assert.Equal(2, Of<SpotDimension>(doc, view).Count); // hall floor, railing
             Assert.Equal(new long[] { 21, 60 }, Of<IndependentTag>(doc, view)
                 .Select(t => t.GetTaggedLocalElementIds().Single().Value).OrderBy(v => v));

@@ -70,7 +70,7 @@ public class ChatToolsTests
         Assert.Equal(100.0, room.GetProperty("area_sq_ft").GetDouble());
 
         var parameters = Call("get_element_parameters", """{"element_id":1}""");
-        Assert.Contains(parameters.GetProperty("parameters").EnumerateArray(), p => p.GetProperty("name").GetString() == "Comments");
+        Assert.Contains(parameters.GetProperty("parameters").EnumerateArray(), p => p.GetProperty("name").GetString() == "Category");
         Assert.Equal("Element 999 not found.", Call("get_element_parameters", """{"element_id":999}""").GetProperty("error").GetString());
     }
 

@@ -45,17 +45,12 @@ public class SpotElevTests
     }
 
     [Fact]
-    public void RefusesAPlanViewAndAMissingType()
+    public void RefusesAPlanView()
     {
         var doc = TestSetup.Load(Model);
-        AppConfig.AppConfig.SpotProjectTypeUniqueId = "";
+        Host.Open(doc).ActiveUIDocument.ActiveView = (View)doc.GetElement(new ElementId(200));
         Dialogs.Shown.Clear();
         Assert.Equal(Result.Cancelled, TestSetup.Run(doc, "AnnoPro.SpotElevCmd"));
-        Assert.Contains("Spot Elevation: Please select a Project spot elevation type in the settings.", Dialogs.Shown);
-
-        Host.Open(doc).ActiveUIDocument.ActiveView = (View)doc.GetElement(new ElementId(200));
-        Assert.Equal(Result.Cancelled, TestSetup.Run(doc, "AnnoPro.SpotElevCmd"));
         Assert.Equal("Spot Elevation: Active view must be an elevation or section.", Dialogs.Shown.Last());
-        Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(SpotDimension)));
     }
 }

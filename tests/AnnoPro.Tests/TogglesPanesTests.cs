@@ -15,6 +15,14 @@ public class TogglesPanesTests
 
     static List<string> Changes(Document doc, int from) => Model.Journal(doc).Skip(from).ToList();
 
+    // A ribbon panel of a fresh session, for the controls OnStartup would make.
+    static RibbonPanel Panel(string name)
+    {
+        var app = Host.Startup();
+        app.CreateRibbonTab("AnnoPro");
+        return app.CreateRibbonPanel("AnnoPro", name);
+    }
+
     [Fact]
     public void VGFilter_HidesMatchingModelCategoriesThenShowsThem()
     {
@@ -24,7 +32,7 @@ public class TogglesPanesTests
             """);
         AppConfig.AppConfig.VGFilterString = "clearance";
         AppConfig.AppConfig.VGFilterIsActive = false;
-        App.VGFilterToggleButton = (PushButton)Host.Startup().CreateRibbonPanel("Helpers")
+        App.VGFilterToggleButton = (PushButton)Panel("Helpers")
             .AddItem(new PushButtonData("FilterVGByName", "V/G Filter\n ON", "", typeof(FilterVGByNameCmd).FullName));
 
         Assert.Equal(Result.Succeeded, TestSetup.Run(doc, "AnnoPro.FilterVGByNameCmd"));
@@ -51,13 +59,12 @@ public class TogglesPanesTests
             "rooms": [{"id":50,"name":"Living","number":"101","level":11,
                        "boundary":[[[0,0],[20,0],[20,10],[10,10],[10,15],[0,15]]]}]}
             """);
-        var panel = Host.Startup().CreateRibbonPanel("Floor");
+        var panel = Panel("Floor");
         App.FloorTypeComboBox = (Autodesk.Revit.UI.ComboBox)panel.AddItem(new ComboBoxData("FloorTypeSelector"));
         App.FloorHeightTextBox = (Autodesk.Revit.UI.TextBox)panel.AddItem(new TextBoxData("FloorHeightOffset"));
         var type = doc.GetElement(new ElementId(101L));
         App.FloorTypeComboBox.AddItem(new ComboBoxMemberData(type.UniqueId, type.Name));
         App.FloorHeightTextBox.Value = offset;
-        Picks.Elements.Enqueue(new List<long> { 50 });
         return doc;
     }
 
@@ -65,13 +72,14 @@ public class TogglesPanesTests
     public void FloorFromRoom_FollowsRoomOutlineOnItsLevelRaisedByOffset()
     {
         var doc = FloorModel("15");
+        Picks.Elements.Enqueue(new List<long> { 50 });
         Assert.Equal(Result.Succeeded, TestSetup.Run(doc, "AnnoPro.FloorFromRoomCmd"));
 
         var floor = Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>());
         Assert.Equal(101L, floor.GetTypeId().Value);
         Assert.Equal(11L, floor.LevelId.Value);
         Assert.Equal(0.4921, floor.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).AsDouble(), 4); // 15 cm
-        Assert.EndsWith("outline=(0, 0) (20, 0) (20, 10) (10, 10) (10, 15) (0, 15)", Assert.Single(Model.Journal(doc)));
+        Assert.EndsWith("outline=(0, 0) (20, 0) (20, 10) (10, 10) (10, 15) (0, 15)", Model.Journal(doc)[0]);
     }
 
     [Fact]

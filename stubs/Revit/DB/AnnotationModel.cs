@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
     /// <summary>Model-file readers of the annotation: dimension and spot types, "lines" and "dimensions".</summary>
     internal static class AnnotationModel
     {
+#pragma warning disable CA2255 // the stand-in registers its model readers when loaded
         [ModuleInitializer]
         internal static void Register()
         {

@@ -19,33 +19,16 @@ namespace Autodesk.Revit.DB
         internal static IEnumerable<XYZ> Sample(Curve c) => Enumerable.Range(0, 17).Select(i => c.Evaluate(i / 16.0, true));
         internal static double Elevation(Document doc, ElementId levelId) => (doc?.GetElement(levelId) as Level)?.Elevation ?? 0;
         /// <summary>The world axis-aligned box around points, from z0 to z1.</summary>
-        internal static (Transform, XYZ, XYZ)? Around(IEnumerable<XYZ> pts, double z0, double z1)
-        {
-            var l = pts.ToList();
-            if (l.Count == 0) return null;
-            return (Transform.Identity, new XYZ(l.Min(p => p.X), l.Min(p => p.Y), z0), new XYZ(l.Max(p => p.X), l.Max(p => p.Y), z1));
-        }
+        internal static (Transform, XYZ, XYZ)? Around(IEnumerable<XYZ> pts, double z0, double z1) => pts.Any()
+            ? (Transform.Identity, new XYZ(pts.Min(p => p.X), pts.Min(p => p.Y), z0), new XYZ(pts.Max(p => p.X), pts.Max(p => p.Y), z1)) : null;
     }
 
     public partial class Location
     {
         internal Element Owner;
-        internal Location CloneFor(Element owner)
-        {
-            var l = (Location)MemberwiseClone();
-            l.Owner = owner;
-            return l;
-        }
-        public virtual bool Move(XYZ translation)
-        {
-            ElementTransformUtils.MoveElement(Owner.Document, Owner.Id, translation);
-            return true;
-        }
-        public virtual bool Rotate(Line axis, double angle)
-        {
-            ElementTransformUtils.RotateElement(Owner.Document, Owner.Id, axis, angle);
-            return true;
-        }
+        internal Location CloneFor(Element owner) { var l = (Location)MemberwiseClone(); l.Owner = owner; return l; }
+        public virtual bool Move(XYZ translation) { ElementTransformUtils.MoveElement(Owner.Document, Owner.Id, translation); return true; }
+        public virtual bool Rotate(Line axis, double angle) { ElementTransformUtils.RotateElement(Owner.Document, Owner.Id, axis, angle); return true; }
     }
 
     public partial class LocationCurve : Location
@@ -54,11 +37,7 @@ namespace Autodesk.Revit.DB
         public Curve Curve
         {
             get => curve;
-            set
-            {
-                Owner?.Document?.Touch(Owner, $"curve={ElemUtil.Pt(value.GetEndPoint(0))}-{ElemUtil.Pt(value.GetEndPoint(1))}");
-                curve = value;
-            }
+            set { Owner?.Document?.Touch(Owner, $"curve={ElemUtil.Pt(value.GetEndPoint(0))}-{ElemUtil.Pt(value.GetEndPoint(1))}"); curve = value; }
         }
     }
 
@@ -83,11 +62,7 @@ namespace Autodesk.Revit.DB
         internal virtual void TransformBy(Transform t)
         {
             if (Location is LocationCurve lc) lc.curve = lc.curve.CreateTransformed(t);
-            else if (Location is LocationPoint lp)
-            {
-                lp.point = t.OfPoint(lp.point);
-                lp.rotation += Math.Atan2(t.BasisX.Y, t.BasisX.X);
-            }
+            else if (Location is LocationPoint lp) (lp.point, lp.rotation) = (t.OfPoint(lp.point), lp.rotation + Math.Atan2(t.BasisX.Y, t.BasisX.X));
         }
 
         /// <summary>A copy not yet in the document (no id), with its own location and texts.</summary>
@@ -106,8 +81,6 @@ namespace Autodesk.Revit.DB
     public partial class HostObject : Element
     {
         internal override bool DependsOn(ElementId id) => id == GroupId;
-        public IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeEmbeddedWalls, bool includeSharedEmbeddedInserts) =>
-            Document.All.OfType<FamilyInstance>().Where(f => f.hostId == Id).Select(f => f.Id).ToList();
     }
 
     public partial class HostObjAttributes : ElementType { }
@@ -119,18 +92,9 @@ namespace Autodesk.Revit.DB
         internal double width;
         internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Walls;
         public WallKind Kind => kind;
-        public WallFunction Function
-        {
-            get => function;
-            set { Document?.Touch(this, "function=" + value); function = value; }
-        }
-        public double Width
-        {
-            get => width;
-            set { Document?.Touch(this, "width=" + ElemUtil.N(value)); width = value; }
-        }
+        public WallFunction Function => function;
+        public double Width => width;
         public override string FamilyName => kind switch { WallKind.Curtain => "Curtain Wall", WallKind.Stacked => "Stacked Wall", _ => "Basic Wall" };
-        internal override string Describe() => $"{kind} {function} width={ElemUtil.N(width)}";
         internal override void AddParameters(List<Parameter> list)
         {
             base.AddParameters(list);
@@ -145,32 +109,14 @@ namespace Autodesk.Revit.DB
         internal bool flipped;
         internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Walls;
 
-        public WallType WallType
-        {
-            get => Document?.GetElement(typeId) as WallType;
-            set => ChangeTypeId(value.Id);
-        }
+        public WallType WallType { get => Document?.GetElement(typeId) as WallType; set => ChangeTypeId(value.Id); }
         public double Width => WallType?.Width ?? 0;
         public bool Flipped => flipped;
-        public bool Flip()
-        {
-            Document.Touch(this, "flipped=" + (!flipped).ToString().ToLowerInvariant());
-            flipped = !flipped;
-            return true;
-        }
 
         internal Line Line => (Location as LocationCurve)?.Curve as Line;
 
         /// <summary>The exterior side's normal: left of the location line's direction, reversed when flipped.</summary>
-        public XYZ Orientation
-        {
-            get
-            {
-                var d = Line.Direction;
-                var o = new XYZ(-d.Y, d.X, 0).Normalize();
-                return flipped ? -o : o;
-            }
-        }
+        public XYZ Orientation => new XYZ(-Line.Direction.Y, Line.Direction.X, 0).Normalize() * (flipped ? -1 : 1);
 
         /// <summary>Faces: 0 start, 1 end, 2 right side, 3 left side, 4 bottom, 5 top.</summary>
         internal override (Transform Frame, XYZ Min, XYZ Max)? Box
@@ -193,7 +139,6 @@ namespace Autodesk.Revit.DB
             base.AddParameters(list);
             list.Add(new Parameter(this, "Unconnected Height", BuiltInParameter.WALL_USER_HEIGHT_PARAM, StorageType.Double, () => height, v => height = (double)v));
             list.Add(new Parameter(this, "Base Offset", BuiltInParameter.WALL_BASE_OFFSET, StorageType.Double, () => baseOffset, v => baseOffset = (double)v));
-            list.Add(new Parameter(this, "Base Constraint", BuiltInParameter.WALL_BASE_CONSTRAINT, StorageType.ElementId, () => LevelId, null));
             list.Add(new Parameter(this, "Length", BuiltInParameter.CURVE_ELEM_LENGTH, StorageType.Double, () => Line?.Length ?? 0, null));
         }
 
@@ -207,7 +152,6 @@ namespace Autodesk.Revit.DB
         internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Floors;
         public bool IsFoundationSlab => false;
         public override string FamilyName => "Floor";
-        internal override string Describe() => "thickness=" + ElemUtil.N(thickness);
     }
 
     public partial class CeilingAndFloor : HostObject { }
@@ -219,11 +163,7 @@ namespace Autodesk.Revit.DB
         internal double offset;
         internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Floors;
 
-        public FloorType FloorType
-        {
-            get => Document?.GetElement(typeId) as FloorType;
-            set => ChangeTypeId(value.Id);
-        }
+        public FloorType FloorType { get => Document?.GetElement(typeId) as FloorType; set => ChangeTypeId(value.Id); }
         internal double Thickness => (Document?.GetElement(typeId) as FloorType)?.thickness ?? 0;
 
         public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId)
@@ -248,7 +188,6 @@ namespace Autodesk.Revit.DB
         {
             base.AddParameters(list);
             list.Add(new Parameter(this, "Height Offset From Level", BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM, StorageType.Double, () => offset, v => offset = (double)v));
-            list.Add(new Parameter(this, "Level", BuiltInParameter.LEVEL_PARAM, StorageType.ElementId, () => LevelId, null));
             list.Add(new Parameter(this, "Thickness", BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM, StorageType.Double, () => Thickness, null));
         }
 
@@ -286,15 +225,6 @@ namespace Autodesk.Revit.DB
             secondElement.joins.Add(firstElement.Id);
         }
 
-        public static void UnjoinGeometry(Document document, Element firstElement, Element secondElement)
-        {
-            if (!AreElementsJoined(document, firstElement, secondElement))
-                throw new Autodesk.Revit.Exceptions.ArgumentException("The elements are not joined.");
-            document.Touch(firstElement, "unjoined from " + secondElement.Id);
-            firstElement.joins.Remove(secondElement.Id);
-            secondElement.joins.Remove(firstElement.Id);
-        }
-
         public static bool AreElementsJoined(Document document, Element firstElement, Element secondElement) =>
             firstElement.joins.Contains(secondElement.Id) && document.GetElement(secondElement.Id) != null;
 
@@ -305,26 +235,15 @@ namespace Autodesk.Revit.DB
     public partial class ElementTransformUtils
     {
         public static void MoveElement(Document document, ElementId elementToMove, XYZ translation) =>
-            Apply(Get(document, elementToMove), Transform.CreateTranslation(translation), "moved by " + ElemUtil.Pt(translation));
-        public static void MoveElements(Document document, ICollection<ElementId> elementsToMove, XYZ translation)
-        {
-            foreach (var id in elementsToMove) MoveElement(document, id, translation);
-        }
+            Apply(document.GetElement(elementToMove), Transform.CreateTranslation(translation), "moved by " + ElemUtil.Pt(translation));
         public static void RotateElement(Document document, ElementId elementToRotate, Line axis, double angle) =>
-            Apply(Get(document, elementToRotate), Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin),
+            Apply(document.GetElement(elementToRotate), Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin),
                 $"rotated by {ElemUtil.N(angle * 180 / Math.PI)} deg about {ElemUtil.Pt(axis.Origin)}");
-        public static ICollection<ElementId> CopyElement(Document document, ElementId elementToCopy, XYZ translation) =>
-            CopyElements(document, new List<ElementId> { elementToCopy }, translation);
-        public static ICollection<ElementId> CopyElements(Document document, ICollection<ElementId> elementsToCopy, XYZ translation) =>
-            Copy(document, elementsToCopy, Transform.CreateTranslation(translation)).Values.Select(e => e.Id).ToList();
-
-        static Element Get(Document doc, ElementId id) =>
-            doc.GetElement(id) ?? throw new Autodesk.Revit.Exceptions.ArgumentException($"The element {id} is not in the document.");
 
         /// <summary>Records the change on e, then moves e with its group members and hosted instances.</summary>
         internal static void Apply(Element e, Transform t, string what)
         {
-            e.Document?.Touch(e, what);
+            (e ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element is not in the document.")).Document.Touch(e, what);
             foreach (var x in Carried(e)) x.TransformBy(t);
         }
 
@@ -332,7 +251,6 @@ namespace Autodesk.Revit.DB
         internal static List<Element> Carried(Element e)
         {
             var list = new List<Element> { e };
-            if (e.Document == null) return list;
             for (int i = 0; i < list.Count; i++)
             {
                 var x = list[i];
@@ -349,7 +267,7 @@ namespace Autodesk.Revit.DB
         {
             doc.CheckModifiable();
             var map = new Dictionary<ElementId, Element>();
-            foreach (var e in ids.SelectMany(id => Carried(Get(doc, id))).Distinct())
+            foreach (var e in ids.SelectMany(id => Carried(doc.GetElement(id))).Distinct())
             {
                 var c = e.CloneForCopy();
                 c.TransformBy(t);

@@ -13,8 +13,6 @@ namespace Autodesk.Revit.DB
     {
         internal BuiltInCategory cat;
         public Category FamilyCategory => Category.For(Document, cat);
-        public bool IsInPlace => false;
-        public bool IsEditable => true;
         public ISet<ElementId> GetFamilySymbolIds() =>
             Document.All.OfType<FamilySymbol>().Where(s => s.familyId == Id).Select(s => s.Id).ToHashSet();
     }
@@ -32,12 +30,7 @@ namespace Autodesk.Revit.DB
         public Family Family => Document?.GetElement(familyId) as Family;
         public override string FamilyName => Family?.Name ?? "";
         public bool IsActive => active;
-        public void Activate()
-        {
-            if (active) return;
-            Document.Touch(this, "active=true");
-            active = true;
-        }
+        public void Activate() { if (!active) Document.Touch(this, "active=true"); active = true; }
 
         internal override void AddParameters(List<Parameter> list)
         {
@@ -48,8 +41,6 @@ namespace Autodesk.Revit.DB
             list.Add(new Parameter(this, "Width", w, StorageType.Double, () => width, v => width = (double)v));
             list.Add(new Parameter(this, "Height", h, StorageType.Double, () => height, v => height = (double)v));
         }
-
-        internal override string Describe() => $"family={FamilyName} width={ElemUtil.N(width)} height={ElemUtil.N(height)}";
     }
 
     public partial class Instance : Element
@@ -72,35 +63,23 @@ namespace Autodesk.Revit.DB
         internal override BuiltInCategory DefaultCategory => Symbol?.cat ?? BuiltInCategory.OST_GenericModel;
         internal override bool DependsOn(ElementId id) => id == hostId || base.DependsOn(id);
 
-        public FamilySymbol Symbol
-        {
-            get => Document?.GetElement(typeId) as FamilySymbol;
-            set => ChangeTypeId(value.Id);
-        }
+        public FamilySymbol Symbol { get => Document?.GetElement(typeId) as FamilySymbol; set => ChangeTypeId(value.Id); }
         public Element Host => Document?.GetElement(hostId);
+        LocationPoint Lp => (LocationPoint)Location;
         public Room Room => Document?.All.OfType<Room>().FirstOrDefault(r => r.IsPointInRoom(Center));
 
         /// <summary>The host wall's exterior normal, else the instance's rotation turned a quarter from X.</summary>
-        public XYZ FacingOrientation
-        {
-            get
-            {
-                if (Host is Wall w && w.Line != null) return w.Orientation;
-                double r = (Location as LocationPoint)?.Rotation ?? 0;
-                return new XYZ(-Math.Sin(r), Math.Cos(r), 0);
-            }
-        }
+        public XYZ FacingOrientation => Host is Wall { Line: not null } w ? w.Orientation
+            : new XYZ(-Math.Sin(Lp.Rotation), Math.Cos(Lp.Rotation), 0);
         public XYZ HandOrientation => FacingOrientation.CrossProduct(XYZ.BasisZ);
-        public bool HandFlipped => false;
-        public bool FacingFlipped => false;
 
         /// <summary>The location point, moved onto the host wall's line when hosted.</summary>
         internal XYZ Center
         {
             get
             {
-                var p = (Location as LocationPoint)?.Point;
-                if (p == null || Host is not Wall { Line: { } l }) return p;
+                var p = Lp.Point;
+                if (Host is not Wall { Line: { } l }) return p;
                 var s = l.GetEndPoint(0);
                 var d = new XYZ(l.Direction.X, l.Direction.Y, 0).Normalize();
                 var q = s + d * (p - s).DotProduct(d);
@@ -125,10 +104,8 @@ namespace Autodesk.Revit.DB
         {
             get
             {
-                var c = Center;
-                if (c == null) return null;
                 var (w, d, h) = Size;
-                return (ElemUtil.Frame(c, HandOrientation), new XYZ(-w / 2, -d / 2, sill), new XYZ(w / 2, d / 2, sill + h));
+                return (ElemUtil.Frame(Center, HandOrientation), new XYZ(-w / 2, -d / 2, sill), new XYZ(w / 2, d / 2, sill + h));
             }
         }
 
@@ -148,13 +125,10 @@ namespace Autodesk.Revit.DB
         {
             base.AddParameters(list);
             list.Add(new Parameter(this, "Sill Height", BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM, StorageType.Double, () => sill, v => sill = (double)v));
-            list.Add(new Parameter(this, "Level", BuiltInParameter.LEVEL_PARAM, StorageType.ElementId, () => LevelId, null));
         }
 
-        internal override string Describe() =>
-            (Location is LocationPoint lp ? "point=" + ElemUtil.Pt(lp.Point) : "")
-            + (hostId != ElementId.InvalidElementId ? " host=" + hostId : "")
-            + (Math.Abs((Location as LocationPoint)?.Rotation ?? 0) > 1e-9 ? " rotation=" + ElemUtil.N(((LocationPoint)Location).Rotation * 180 / Math.PI) : "");
+        internal override string Describe() => $"point={ElemUtil.Pt(Lp.Point)}" + (Host != null ? " host=" + hostId : "")
+            + (Lp.Rotation != 0 ? " rotation=" + ElemUtil.N(Lp.Rotation * 180 / Math.PI) : "");
     }
 
     /// <summary>A curtain wall mullion: a vertical box of its size (along, across its wall) and height.</summary>
@@ -165,16 +139,11 @@ namespace Autodesk.Revit.DB
         internal override (double W, double D, double H) Size => (mw, md, mh);
         public Curve LocationCurve
         {
-            get
-            {
-                var c = Center;
-                return Line.CreateBound(c + new XYZ(0, 0, sill), c + new XYZ(0, 0, sill + mh));
-            }
+            get { var c = Center; return Line.CreateBound(c + new XYZ(0, 0, sill), c + new XYZ(0, 0, sill + mh)); }
         }
-        public bool Lockable => false;
     }
 
-    /// <summary>A shape made of the given geometry (its box is the box around the curves' points).</summary>
+    /// <summary>A shape made of the given geometry objects.</summary>
     public partial class DirectShape : Element
     {
         internal List<GeometryObject> shape = new();
@@ -182,11 +151,7 @@ namespace Autodesk.Revit.DB
         public string ApplicationDataId { get; set; } = "";
 
         public static DirectShape CreateElement(Document document, ElementId categoryId) =>
-            document.AddElement(new DirectShape
-            {
-                Category = Category.GetCategory(document, categoryId)
-                    ?? throw new Autodesk.Revit.Exceptions.ArgumentException("categoryId is not a category.")
-            });
+            document.AddElement(new DirectShape { Category = Category.GetCategory(document, categoryId) });
 
         public void SetShape(IList<GeometryObject> shape)
         {
@@ -197,14 +162,5 @@ namespace Autodesk.Revit.DB
 
         public override GeometryElement get_Geometry(Options options) => new GeometryElement(shape);
         internal override void TransformBy(Transform t) => shape = shape.Select(o => o.TransformedBy(t)).ToList();
-
-        internal override (Transform Frame, XYZ Min, XYZ Max)? Box
-        {
-            get
-            {
-                var pts = shape.OfType<Curve>().SelectMany(ElemUtil.Sample).ToList();
-                return pts.Count == 0 ? null : ElemUtil.Around(pts, pts.Min(p => p.Z), pts.Max(p => p.Z));
-            }
-        }
     }
 }

@@ -9,6 +9,7 @@ namespace Autodesk.Revit.DB
     /// <summary>Readers of the model file's element sections (and of the element types in "types").</summary>
     internal static class ElementReaders
     {
+#pragma warning disable CA2255 // the stand-in registers its model readers when loaded
         [ModuleInitializer]
         internal static void Register()
         {
@@ -113,9 +114,8 @@ namespace Autodesk.Revit.DB
                 LevelId = level, number = Str(j, "number", ""), limit = D(j, "height", 8),
                 loops = Items(j, "boundary").Select(l => l.EnumerateArray().Select(a => At(a, z)).ToList()).ToList(),
             };
-            var c = room.loops.Count == 0 ? new XYZ(0, 0, z)
-                : new XYZ((room.loops[0].Min(p => p.X) + room.loops[0].Max(p => p.X)) / 2, (room.loops[0].Min(p => p.Y) + room.loops[0].Max(p => p.Y)) / 2, z);
-            room.Location = new LocationPoint { Owner = room, point = j.TryGetProperty("point", out var pt) ? At(pt, z) : c };
+            var b = room.Box;
+            room.Location = new LocationPoint { Owner = room, point = j.TryGetProperty("point", out var pt) ? At(pt, z) : b is var (_, lo, hi) ? new XYZ((lo.X + hi.X) / 2, (lo.Y + hi.Y) / 2, z) : null };
             Add(d, j, room);
         }
 
@@ -128,13 +128,8 @@ namespace Autodesk.Revit.DB
 
         static void ReadGroup(Document d, JsonElement j)
         {
-            var g = new Group { typeId = Id(j, "type"), members = Items(j, "members").Select(m => new ElementId(m.GetInt64())).ToList() };
-            g.Location = new LocationPoint { Owner = g, point = P(j, "point", XYZ.Zero) };
-            var level = Id(j, "level");
-            g.LevelId = level != ElementId.InvalidElementId ? level
-                : g.members.Select(m => d.GetElement(m)?.LevelId).FirstOrDefault(l => l != null && l != ElementId.InvalidElementId) ?? level;
-            Add(d, j, g);
-            foreach (var m in g.members) (d.GetElement(m) ?? throw new NotSupportedException($"Group {g.Id}: no member {m}")).GroupId = g.Id;
+            var members = Items(j, "members").Select(m => d.GetElement(new ElementId(m.GetInt64()))?.Id ?? throw new NotSupportedException("No group member " + m));
+            Group.Create(d, Get<GroupType>(d, j, "type"), P(j, "point", XYZ.Zero), members, Id(j, "level"), g => Add(d, j, g));
         }
     }
 }

@@ -30,15 +30,10 @@ namespace Autodesk.Revit.DB
         internal double Elevation => ElemUtil.Elevation(Document, LevelId);
         internal override bool DependsOn(ElementId id) => id == GroupId;
         public Level Level => Document?.GetElement(LevelId) as Level;
-        public string Number
-        {
-            get => number;
-            set { Document?.Touch(this, "number=" + value); number = value; }
-        }
+        public string Number { get => number; set { Document?.Touch(this, "number=" + value); number = value; } }
 
         /// <summary>Outer loop's area less the inner loops' (shoelace).</summary>
         public double Area => loops.Count == 0 ? 0 : Math.Abs(Signed(loops[0])) - loops.Skip(1).Sum(l => Math.Abs(Signed(l)));
-        public double Perimeter => loops.Sum(l => l.Select((p, i) => p.DistanceTo(l[(i + 1) % l.Count])).Sum());
 
         static double Signed(List<XYZ> l) => l.Select((p, i) => p.X * l[(i + 1) % l.Count].Y - l[(i + 1) % l.Count].X * p.Y).Sum() / 2;
 
@@ -101,11 +96,7 @@ namespace Autodesk.Revit.DB
         internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_IOSModelGroups;
         internal override bool DependsOn(ElementId id) => id == GroupId;
 
-        public GroupType GroupType
-        {
-            get => Document?.GetElement(typeId) as GroupType;
-            set => ChangeTypeId(value.Id);
-        }
+        public GroupType GroupType { get => Document?.GetElement(typeId) as GroupType; set => ChangeTypeId(value.Id); }
         public IList<ElementId> GetMemberIds() => members.Where(id => Document?.GetElement(id) != null).ToList();
 
         /// <summary>Deletes the group and leaves its members in the model.</summary>
@@ -124,20 +115,18 @@ namespace Autodesk.Revit.DB
             get
             {
                 var bbs = GetMemberIds().Select(id => Document.GetElement(id).get_BoundingBox(null)).Where(b => b != null).ToList();
-                return bbs.Count == 0 ? null : (Transform.Identity,
-                    new XYZ(bbs.Min(b => b.Min.X), bbs.Min(b => b.Min.Y), bbs.Min(b => b.Min.Z)),
-                    new XYZ(bbs.Max(b => b.Max.X), bbs.Max(b => b.Max.Y), bbs.Max(b => b.Max.Z)));
+                return ElemUtil.Around(bbs.SelectMany(b => new[] { b.Min, b.Max }), bbs.Select(b => b.Min.Z).DefaultIfEmpty().Min(), bbs.Select(b => b.Max.Z).DefaultIfEmpty().Max());
             }
         }
 
         /// <summary>A new group of type at point holding the members (needs a transaction).</summary>
-        internal static Group Create(Document doc, GroupType type, XYZ point, IEnumerable<ElementId> memberIds)
+        internal static Group Create(Document doc, GroupType type, XYZ point, IEnumerable<ElementId> memberIds, ElementId levelId = null, Func<Group, Group> add = null)
         {
             var g = new Group { typeId = type.Id, members = memberIds.ToList() };
             g.Location = new LocationPoint { Owner = g, point = point };
-            g.LevelId = g.members.Select(id => doc.GetElement(id)?.LevelId).FirstOrDefault(l => l != null && l != ElementId.InvalidElementId)
-                        ?? ElementId.InvalidElementId;
-            doc.AddElement(g);
+            g.LevelId = levelId != null && levelId != ElementId.InvalidElementId ? levelId
+                : g.members.Select(id => doc.GetElement(id).LevelId).FirstOrDefault(l => l != ElementId.InvalidElementId) ?? ElementId.InvalidElementId;
+            (add ?? doc.AddElement)(g);
             foreach (var id in g.members) doc.GetElement(id).GroupId = g.Id;
             return g;
         }
@@ -167,10 +156,6 @@ namespace Autodesk.Revit.DB
         internal List<Group> items = new();
         public int Size => items.Count;
         public bool IsEmpty => items.Count == 0;
-        public bool Contains(Group item) => items.Contains(item);
-        public bool Insert(Group item) { if (items.Contains(item)) return false; items.Add(item); return true; }
-        public int Erase(Group item) => items.Remove(item) ? 1 : 0;
-        public void Clear() => items.Clear();
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
@@ -199,7 +184,6 @@ namespace Autodesk.Revit.DB.Architecture
             get => $"{name} {number}".Trim();
             set { Document?.Touch(this, "name=" + value); name = value; }
         }
-        public double UnboundedHeight => limit;
 
         /// <summary>Inside the outer loop and outside the others (in plan), between the level and the room's height.</summary>
         public bool IsPointInRoom(XYZ point)
@@ -232,8 +216,6 @@ namespace Autodesk.Revit.DB.Architecture
         internal List<XYZ> path = new();
         internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_StairsRailing;
         internal override bool DependsOn(ElementId id) => id == GroupId;
-        public ElementId HostId => ElementId.InvalidElementId;
-        public bool HasHost => false;
 
         public IList<Curve> GetPath() =>
             path.Zip(path.Skip(1), (a, b) => (Curve)Line.CreateBound(a, b)).ToList();

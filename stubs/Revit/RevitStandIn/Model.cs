@@ -85,12 +85,14 @@ namespace RevitStandIn
 
         // ---- helpers for section readers ----
 
-        /// <summary>Sets the element's id (and name) from the entry, then adds it to the document.</summary>
+        /// <summary>Sets the element's id (and name, uniqueId, comments, mark) from the entry, then adds it to the document.</summary>
         internal static T Add<T>(Document doc, JsonElement j, T e) where T : Element
         {
             if (j.TryGetProperty("id", out var id)) e.Id = new ElementId(id.GetInt64());
             if (j.TryGetProperty("name", out var n)) e.name = n.GetString();
             if (j.TryGetProperty("uniqueId", out var u)) e.UniqueId = u.GetString();
+            foreach (var k in new[] { "Comments", "Mark" })
+                if (j.TryGetProperty(k.ToLowerInvariant(), out var t)) e.texts[k] = t.GetString();
             return doc.AddElement(e);
         }
 
