@@ -290,7 +290,7 @@ namespace AnnoPro
         /// Returns null when the file is missing under "Resources" next to the assembly, so the
         /// button shows no image and nothing throws.
         /// </summary>
-        private static System.Windows.Media.Imaging.BitmapImage LoadIcon(
+        internal static System.Windows.Media.Imaging.BitmapImage LoadIcon(
             string assemblyPath, string fileName, int size)
         {
             string iconPath = Path.Combine(Path.GetDirectoryName(assemblyPath), "Resources", fileName);

@@ -29,7 +29,7 @@ namespace AnnoPro
         /// A single shared HttpClient for all instances.
         /// </summary>
         private static readonly HttpClient _http = new();
-        private const string ApiUrl = "https://api.anthropic.com/v1/messages";
+        private static string ApiUrl => AppConfig.AppConfig.ClaudeApiUrl;
 
         private readonly List<ToolDefinition> _tools;
         private readonly string               _systemPrompt;

@@ -9,7 +9,8 @@ namespace AnnoPro
 {
     /// <summary>
     /// Dim Elevation: in an elevation or section, one vertical dimension string per column of the
-    /// walls, floors, doors and windows that the view shows, through the top and bottom faces of
+    /// walls, floors, doors and windows visible in the view (Spot Elev's front layer: what the view
+    /// shows less what lies behind the nearest walls), through the top and bottom faces of
     /// the column's elements. Columns are seeded from the narrowest element up: an element joins
     /// the first column whose horizontal extent holds its centre, else it starts a new one; the
     /// string stands at the middle of that extent, in the view's plane.
@@ -42,17 +43,19 @@ namespace AnnoPro
                     .WhereElementIsNotElementType()
                     .Select(e => (E: e, V: SpotAcrossElevCmd.ViewExtents(e, toView)))
                     .Where(x => x.V != null)
-                    .OrderBy(x => x.V.Value.Hi.X - x.V.Value.Lo.X);
+                    .Select(x => (x.E, x.V.Value.Lo, x.V.Value.Hi))
+                    .ToList();
+                // What is visible: Spot Elev's front layer, narrowest first.
+                var visible = SpotAcrossElevCmd.FrontLayer(shown).OrderBy(x => x.Hi.X - x.Lo.X);
 
                 // Columns: horizontal extent (X0..X1) of the seed, vertical extent of all members, references
                 var columns = new List<(double X0, double X1, double Y0, double Y1, List<Reference> Refs)>();
-                foreach (var (elem, ext) in shown)
+                foreach (var (elem, lo, hi) in visible)
                 {
                     var refs = new List<Reference>();
                     SpotAcrossElevCmd.TopBottomRefs(elem, refs, refs);
                     if (refs.Count == 0) continue;
 
-                    var (lo, hi) = ext.Value;
                     double cx = (lo.X + hi.X) / 2;
                     int i = columns.FindIndex(c => cx >= c.X0 && cx <= c.X1);
                     if (i < 0)

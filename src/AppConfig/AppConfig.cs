@@ -117,6 +117,7 @@ public static class AppConfig
         /// Stored as plain text in the settings file along with every other option.
         /// </summary>
         public string ClaudeApiKey { get; set; } = "";
+        public string ClaudeApiUrl { get; set; } = "https://api.anthropic.com/v1/messages";
 
         public string SelectedScopeBoxUniqueId { get; set; } = "";
 
@@ -214,6 +215,12 @@ public static class AppConfig
     {
         get => _settings.ClaudeApiKey;
         set => _settings.ClaudeApiKey = value;
+    }
+
+    public static string ClaudeApiUrl
+    {
+        get => _settings.ClaudeApiUrl;
+        set => _settings.ClaudeApiUrl = value;
     }
 
     public static string SelectedScopeBoxUniqueId

@@ -47,6 +47,31 @@ public class BatchCommandsTests
     }
 
     [Fact]
+    public void DimRegion_ScopeBoxMode_GridFollowsTheBoxRotation()
+    {
+        // Two parallel walls 10 ft apart, turned 30 degrees with the scope box.
+        var doc = TestSetup.Load("""
+            {"levels":[{"id":10,"name":"L1","elevation":0}],
+             "types":[{"id":100,"kind":"WallType","name":"W","wallKind":"Basic","function":"Exterior","width":1},
+                      {"id":102,"kind":"DimensionType","name":"D"}],
+             "views":[{"id":200,"kind":"FloorPlan","name":"L1","level":10,"scale":100}],
+             "walls":[{"id":1,"type":100,"start":[-6.160254,-9.330127],"end":[11.160254,0.669873],"level":10,"height":10},
+                      {"id":2,"type":100,"start":[6.160254,9.330127],"end":[-11.160254,-0.669873],"level":10,"height":10}],
+             "scopeBoxes":[{"id":70,"name":"SB","min":[-15,-15,0],"max":[15,15,30],"rotation":30}],
+             "defaults":{"LinearDimensionType":102},"activeView":200}
+            """);
+        Config.UseScopeBoxMode = true;
+        Config.SelectedScopeBoxUniqueId = "uid-70";
+        try
+        {
+            Assert.Equal(Result.Succeeded, TestSetup.Run(doc, "AnnoPro.DimBoundCmd"));
+        }
+        finally { Config.UseScopeBoxMode = false; Config.SelectedScopeBoxUniqueId = ""; }
+
+        Assert.Equal("305,2743,305", Values(Assert.Single(Of<Dimension>(doc, 200))));
+    }
+
+    [Fact]
     public void DimOuterWalls_OpeningsAndWholeWallOutsideTheFace_AndTagsTheWindow()
     {
         var doc = Model();

@@ -11,8 +11,9 @@ namespace AnnoPro.Tests;
 /// in the South elevation (view plane y=-40) of data/elev.json: levels at 0, 10 and 20; a 1 ft
 /// south wall 0..10 with a 3 x 7 ft door at x=10 and a 4 x 4 ft window at x=22 (sill 3); west and
 /// east walls at x=0 (22 ft high) and x=30 (20 ft); a curtain wall 10..20 above the south wall
-/// with 0.2 ft mullions at x=10 and 20; a 1 ft slab at Level 2; a scope box -5..35 x -5..25; a
-/// property line x=-8 / y=30 / x=38 that the view plane crosses at x=-8 and x=38.
+/// with 0.2 ft mullions at x=10 and 20; a 1 ft slab at Level 2; a north wall at y=20 with a window
+/// at x=5, hidden behind the front layer; a scope box -5..35 x -5..25; a property line
+/// x=-8 / y=30 / x=38 that the view plane crosses at x=-8 and x=38.
 /// </summary>
 [Collection("Settings")]
 public class ElevationCommandsTests

@@ -62,7 +62,7 @@ namespace Autodesk.Revit.DB
         internal static BuiltInCategory? TagCategory(Element e)
         {
             var c = e.Category?.BuiltInCategory ?? BuiltInCategory.INVALID;
-            if (c == BuiltInCategory.OST_StairsRailing || c == BuiltInCategory.OST_Railings) return BuiltInCategory.OST_RailingTags;
+            if (c == BuiltInCategory.OST_StairsRailing || c == BuiltInCategory.OST_Railings) return BuiltInCategory.OST_StairsRailingTags;
             return Enum.TryParse<BuiltInCategory>(c.ToString().TrimEnd('s') + "Tags", out var t) ? t : null;
         }
 

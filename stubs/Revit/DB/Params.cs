@@ -13,8 +13,6 @@ namespace Autodesk.Revit.DB
         OST_IOSModelGroups, OST_ImportObjectStyles, OST_Levels, OST_Views, OST_Sheets, OST_Viewports, OST_Dimensions,
         OST_SpotElevations, OST_DoorTags, OST_WindowTags, OST_StairsRailingTags, OST_MultiCategoryTags, OST_GenericAnnotation,
         OST_VolumeOfInterest, OST_ProjectInformation,
-        /// <summary>Stand-in alias of OST_StairsRailingTags (the host's name for railing tags).</summary>
-        OST_RailingTags = OST_StairsRailingTags,
     }
 
     public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 4, AnalyticalModel = 5 }
@@ -114,7 +112,7 @@ namespace Autodesk.Revit.DB
         DOOR_WIDTH, DOOR_HEIGHT, WINDOW_WIDTH, WINDOW_HEIGHT, FAMILY_WIDTH_PARAM, FAMILY_HEIGHT_PARAM, INSTANCE_SILL_HEIGHT_PARAM,
         ROOM_NAME, ROOM_NUMBER, ROOM_AREA, ROOM_LEVEL_ID, WALL_USER_HEIGHT_PARAM, WALL_BASE_OFFSET, WALL_BASE_CONSTRAINT,
         WALL_ATTR_WIDTH_PARAM, FLOOR_HEIGHTABOVELEVEL_PARAM, FLOOR_ATTR_THICKNESS_PARAM,
-        VIEW_NAME, VIEW_SCALE, VIEW_DESIGN_OPTION, SHEET_NUMBER,
+        VIEW_DESIGN_OPTION,
     }
 
     public enum StorageType { None = 0, Integer = 1, Double = 2, String = 3, ElementId = 4 }

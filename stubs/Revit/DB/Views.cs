@@ -105,8 +105,6 @@ namespace Autodesk.Revit.DB
         internal override void AddParameters(List<Parameter> list)
         {
             base.AddParameters(list);
-            list.Add(new Parameter(this, "View Name", BuiltInParameter.VIEW_NAME, StorageType.String, () => Name, v => name = (string)v));
-            list.Add(new Parameter(this, "View Scale", BuiltInParameter.VIEW_SCALE, StorageType.Integer, () => scale, v => scale = (int)v));
             list.Add(new Parameter(this, "Visible In Option", BuiltInParameter.VIEW_DESIGN_OPTION, StorageType.ElementId, () => designOption, null));
         }
 
@@ -187,11 +185,6 @@ namespace Autodesk.Revit.DB
             set { Document?.Touch(this, "sheetNumber=" + value); sheetNumber = value; }
         }
         internal override string Describe() => $"sheet {sheetNumber}";
-        internal override void AddParameters(List<Parameter> list)
-        {
-            base.AddParameters(list);
-            list.Add(new Parameter(this, "Sheet Number", BuiltInParameter.SHEET_NUMBER, StorageType.String, () => sheetNumber, v => sheetNumber = (string)v));
-        }
     }
 
     public partial class SketchPlane : Element
