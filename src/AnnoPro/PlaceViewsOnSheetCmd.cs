@@ -5,6 +5,8 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using AppConfig;
+using C = System.Windows.Controls;
+using W = System.Windows;
 
 namespace AnnoPro
 {
@@ -23,22 +25,17 @@ namespace AnnoPro
             try
             {
                 Document doc = commandData.Application.ActiveUIDocument.Document;
-                var choice = ShowDialog(doc);
-                if (choice == null) return Result.Cancelled;
-                var (sheetId, viewIds, rightToLeft) = choice.Value;
+                if (!(ShowDialog(doc) is (ElementId sheetId, List<ElementId> viewIds, bool rightToLeft))) return Result.Cancelled;
 
-                List<Viewport> placed = Place(doc, sheetId, viewIds, rightToLeft);
-                TaskDialog.Show("Place Views", $"{placed.Count} of {viewIds.Count} view{(viewIds.Count == 1 ? "" : "s")} placed on {doc.GetElement(sheetId).Name}.");
+                int placed = Place(doc, sheetId, viewIds, rightToLeft).Count;
+                TaskDialog.Show("Place Views", $"{placed} of {viewIds.Count} view(s) placed on {doc.GetElement(sheetId).Name}.");
                 return Result.Succeeded;
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
             catch (Exception ex) { message = ex.Message; return Result.Failed; }
         }
 
-        /// <summary>
-        /// Creates a viewport for each view that may go on the sheet (views already on a sheet are
-        /// skipped) and lays them out in rows below the sheet's top edge, in the given order.
-        /// </summary>
+        /// <summary>Viewports for the views that may go on the sheet (not those already on one), laid out in order.</summary>
         public static List<Viewport> Place(Document doc, ElementId sheetId, IList<ElementId> viewIds, bool rightToLeft)
         {
             BoundingBoxUV sheet = ((ViewSheet)doc.GetElement(sheetId)).Outline;
@@ -78,56 +75,50 @@ namespace AnnoPro
         /// <summary>The sheet, the checked floor plans and the direction; null on Cancel or without a sheet.</summary>
         private static (ElementId, List<ElementId>, bool)? ShowDialog(Document doc)
         {
-            var win = new System.Windows.Window
+            var win = new W.Window
             {
                 Title = "Place Views on Sheet",
                 Width = 360, Height = 440,
-                WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen,
+                WindowStartupLocation = W.WindowStartupLocation.CenterScreen,
                 ShowInTaskbar = false
             };
-            var panel = new System.Windows.Controls.DockPanel { Margin = new System.Windows.Thickness(12) };
-            var sheets = new System.Windows.Controls.ComboBox { Margin = new System.Windows.Thickness(0, 0, 0, 8) };
+            var panel = new C.DockPanel { Margin = new W.Thickness(12) };
+            var sheets = new C.ComboBox { Margin = new W.Thickness(0, 0, 0, 8) };
             foreach (ViewSheet s in new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
                          .Where(s => !s.IsTemplate).OrderBy(s => s.SheetNumber))
-                sheets.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = $"{s.SheetNumber} - {s.Name}", Tag = s.Id });
+                sheets.Items.Add(new C.ComboBoxItem { Content = $"{s.SheetNumber} - {s.Name}", Tag = s.Id });
             sheets.SelectedIndex = 0;
 
             var items = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                 .Where(v => !v.IsTemplate && v.ViewType == ViewType.FloorPlan).OrderBy(v => v.Name)
                 .Select(v => new ViewItem(v)).ToList();
-            var list = new System.Windows.Controls.StackPanel();
+            var list = new C.StackPanel();
             foreach (ViewItem item in items)
             {
-                var cb = new System.Windows.Controls.CheckBox { Content = item.Name, Margin = new System.Windows.Thickness(0, 2, 0, 2) };
+                var cb = new C.CheckBox { Content = item.Name };
                 cb.Click += (_, __) => item.IsChecked = cb.IsChecked == true;
                 list.Children.Add(cb);
             }
 
-            var ltr = new System.Windows.Controls.RadioButton { Content = "Left to right", IsChecked = true, Margin = new System.Windows.Thickness(0, 8, 12, 8) };
-            var rtl = new System.Windows.Controls.RadioButton { Content = "Right to left", Margin = new System.Windows.Thickness(0, 8, 0, 8) };
-            var direction = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-            direction.Children.Add(ltr);
+            var rtl = new C.RadioButton { Content = "Right to left" };
+            var direction = new C.StackPanel { Orientation = C.Orientation.Horizontal, Margin = new W.Thickness(0, 8, 0, 8) };
+            direction.Children.Add(new C.RadioButton { Content = "Left to right", IsChecked = true, Margin = new W.Thickness(0, 0, 12, 0) });
             direction.Children.Add(rtl);
 
-            var btns = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
-            var ok = new System.Windows.Controls.Button { Content = "Place", Width = 70, Margin = new System.Windows.Thickness(0, 0, 6, 0), IsDefault = true };
-            var cancel = new System.Windows.Controls.Button { Content = "Cancel", Width = 70, IsCancel = true };
-            bool confirmed = false;
-            ok.Click += (_, __) => { confirmed = true; win.Close(); };
+            var btns = new C.StackPanel { Orientation = C.Orientation.Horizontal, HorizontalAlignment = W.HorizontalAlignment.Right };
+            var ok = new C.Button { Content = "Place", Width = 70, Margin = new W.Thickness(0, 0, 6, 0), IsDefault = true };
+            ok.Click += (_, __) => win.DialogResult = true;
             btns.Children.Add(ok);
-            btns.Children.Add(cancel);
+            btns.Children.Add(new C.Button { Content = "Cancel", Width = 70, IsCancel = true });
 
-            System.Windows.Controls.DockPanel.SetDock(sheets, System.Windows.Controls.Dock.Top);
-            System.Windows.Controls.DockPanel.SetDock(btns, System.Windows.Controls.Dock.Bottom);
-            System.Windows.Controls.DockPanel.SetDock(direction, System.Windows.Controls.Dock.Bottom);
-            panel.Children.Add(sheets);
-            panel.Children.Add(btns);
-            panel.Children.Add(direction);
-            panel.Children.Add(new System.Windows.Controls.ScrollViewer { Content = list });
+            C.DockPanel.SetDock(sheets, C.Dock.Top);
+            C.DockPanel.SetDock(btns, C.Dock.Bottom);
+            C.DockPanel.SetDock(direction, C.Dock.Bottom);
+            foreach (W.UIElement e in new W.UIElement[] { sheets, btns, direction, new C.ScrollViewer { Content = list } })
+                panel.Children.Add(e);
             win.Content = panel;
-            win.ShowDialog();
 
-            if (!confirmed || !(sheets.SelectedItem is System.Windows.Controls.ComboBoxItem sheet)) return null;
+            if (win.ShowDialog() != true || !(sheets.SelectedItem is C.ComboBoxItem sheet)) return null;
             return ((ElementId)sheet.Tag, items.Where(i => i.IsChecked).Select(i => i.Id).ToList(), rtl.IsChecked == true);
         }
     }

@@ -90,6 +90,32 @@ public class BatchCommandsTests
     }
 
     [Fact]
+    public void DimOuterWalls_InScopeBox_SplitFacadeGetsAnOverallString()
+    {
+        // The 30 x 20 ft box with its south wall split at x=15.
+        var doc = TestSetup.Load("""
+            {"levels":[{"id":10,"name":"L1","elevation":0}],
+             "types":[{"id":100,"kind":"WallType","name":"W","wallKind":"Basic","function":"Exterior","width":1},
+                      {"id":102,"kind":"DimensionType","name":"D"}],
+             "views":[{"id":200,"kind":"FloorPlan","name":"L1","level":10,"scale":100}],
+             "walls":[{"id":1,"type":100,"start":[30,0],"end":[15,0],"level":10,"height":10},
+                      {"id":2,"type":100,"start":[15,0],"end":[0,0],"level":10,"height":10},
+                      {"id":3,"type":100,"start":[0,0],"end":[0,20],"level":10,"height":10},
+                      {"id":4,"type":100,"start":[0,20],"end":[30,20],"level":10,"height":10},
+                      {"id":5,"type":100,"start":[30,20],"end":[30,0],"level":10,"height":10}],
+             "scopeBoxes":[{"id":70,"name":"SB","min":[-5,-5,0],"max":[35,25,30],"rotation":0}],
+             "defaults":{"LinearDimensionType":102},"activeView":200}
+            """);
+
+        DimOuterWalls.RunScopeBoxOnView(doc, (ViewPlan)doc.ActiveView, doc.GetElement(new ElementId(70)));
+
+        // Each half runs from the corner to the split (15.5 ft), the facade corner to corner (31).
+        var dims = Of<Dimension>(doc, 200);
+        Assert.Equal(new[] { "4724", "4724", "6401", "6401", "9449", "9449" }, dims.Select(Values).OrderBy(v => v));
+        Assert.Contains(dims, d => Values(d) == "9449" && Math.Abs(((Line)d.Curve).Origin.Y + 0.5 + Config.Dim3Offset) < 1e-6);
+    }
+
+    [Fact]
     public void SpotPlan_SpotsTheFloorTopInPickedRoomsOfAtLeastMinArea()
     {
         var doc = Model();

@@ -18,6 +18,7 @@ public class ChatRoundTripTests : IDisposable
      "views":[{"id":200,"kind":"FloorPlan","name":"Level 1","level":10,"scale":100}],"activeView":200}
     """;
 
+    readonly Autodesk.Revit.DB.Document _doc = TestSetup.Load(Model);
     readonly Server _server = new(key: "test-key");
     readonly string _key = AppConfig.AppConfig.ClaudeApiKey, _url = AppConfig.AppConfig.ClaudeApiUrl;
     readonly List<ClaudeMessage> _conversation = new();
@@ -28,7 +29,6 @@ public class ChatRoundTripTests : IDisposable
     {
         AppConfig.AppConfig.ClaudeApiKey = "test-key";
         AppConfig.AppConfig.ClaudeApiUrl = _server.Url;
-        Host.Open(TestSetup.Load(Model));
     }
 
     public void Dispose()
@@ -74,8 +74,12 @@ public class ChatRoundTripTests : IDisposable
                     toolTcs = new TaskCompletionSource<string>();
                     handler.ToolName = tu.Name;
                     handler.ToolInput = tu.Input.GetValueOrDefault();
+                    // The panel resumes on Revit's UI thread; the stand-in's session is per thread.
+                    Host.Open(_doc);
                     toolEvent.Raise();
-                    toolResults.Add(new ContentBlock { Type = "tool_result", ToolUseId = tu.Id, ToolResultContent = await toolTcs.Task });
+                    // A handler that never completes would hang the panel: here it fails the test.
+                    string result = await toolTcs.Task.WaitAsync(TimeSpan.FromSeconds(10));
+                    toolResults.Add(new ContentBlock { Type = "tool_result", ToolUseId = tu.Id, ToolResultContent = result });
                 }
                 _conversation.Add(new ClaudeMessage
                 {
