@@ -41,19 +41,20 @@ namespace AnnoPro
                 var shown = new FilteredElementCollector(doc, view.Id)
                     .WherePasses(new ElementMulticategoryFilter(Categories))
                     .WhereElementIsNotElementType()
-                    .Select(e => (E: e, V: SpotAcrossElevCmd.ViewExtents(e, toView)))
-                    .Where(x => x.V != null)
-                    .Select(x => (x.E, x.V.Value.Lo, x.V.Value.Hi))
                     .ToList();
                 // What is visible: Spot Elev's front layer, narrowest first.
-                var visible = SpotAcrossElevCmd.FrontLayer(shown).OrderBy(x => x.Hi.X - x.Lo.X);
+                var visible = SpotElevCmd.FilterOccluded(shown, toView)
+                    .Select(e => (E: e, V: ViewExtents(e, toView)))
+                    .Where(x => x.V != null)
+                    .Select(x => (x.E, x.V.Value.Lo, x.V.Value.Hi))
+                    .OrderBy(x => x.Hi.X - x.Lo.X);
 
                 // Columns: horizontal extent (X0..X1) of the seed, vertical extent of all members, references
                 var columns = new List<(double X0, double X1, double Y0, double Y1, List<Reference> Refs)>();
                 foreach (var (elem, lo, hi) in visible)
                 {
                     var refs = new List<Reference>();
-                    SpotAcrossElevCmd.TopBottomRefs(elem, refs, refs);
+                    SpotElevCmd.GetTopBottomRefs(elem, refs, refs);
                     if (refs.Count == 0) continue;
 
                     double cx = (lo.X + hi.X) / 2;
@@ -78,6 +79,19 @@ namespace AnnoPro
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
             catch (Exception ex) { message = ex.Message; return Result.Failed; }
+        }
+
+        /// <summary>
+        /// The element's box in view coordinates (X right, Y up, Z towards the viewer): the lowest
+        /// and highest of its eight corners; null when it has no box.
+        /// </summary>
+        private static (XYZ Lo, XYZ Hi)? ViewExtents(Element e, Transform viewInv)
+        {
+            BoundingBoxXYZ bb = e.get_BoundingBox(null);
+            if (bb == null) return null;
+            var c = Enumerable.Range(0, 8).Select(i => viewInv.OfPoint(new XYZ(
+                (i & 1) == 0 ? bb.Min.X : bb.Max.X, (i & 2) == 0 ? bb.Min.Y : bb.Max.Y, (i & 4) == 0 ? bb.Min.Z : bb.Max.Z))).ToList();
+            return (new XYZ(c.Min(p => p.X), c.Min(p => p.Y), c.Min(p => p.Z)), new XYZ(c.Max(p => p.X), c.Max(p => p.Y), c.Max(p => p.Z)));
         }
     }
 }

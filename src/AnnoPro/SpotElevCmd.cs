@@ -12,7 +12,7 @@ namespace AnnoPro
     public class SpotElevCmd : IExternalCommand
     {
         // Categories that can receive spot elevations
-        private static readonly BuiltInCategory[] SpotCategories =
+        internal static readonly BuiltInCategory[] SpotCategories =
         {
             BuiltInCategory.OST_Doors,   BuiltInCategory.OST_DoorFrame,    BuiltInCategory.OST_DoorTrim,
             BuiltInCategory.OST_Windows, BuiltInCategory.OST_WindowsTrim,  BuiltInCategory.OST_WindowFrame,
@@ -194,7 +194,7 @@ namespace AnnoPro
 
         // Places one spot elevation at the given point; returns 1 on success, 0 on failure.
         // refPt and leaderEnd are both at the target Z so the spot label reads zero offset.
-        private static int TryPlaceSpot(Document doc, View view, SpotDimensionType spotType,
+        internal static int TryPlaceSpot(Document doc, View view, SpotDimensionType spotType,
             Reference faceRef, double cx, double cy, double z)
         {
             try
@@ -214,7 +214,7 @@ namespace AnnoPro
         // Finds the configured spot dimension type by UniqueId, across all SpotDimensionType
         // families (Elevation, Slope, Spot Coordinates). Returns null if not set or not found —
         // the caller should then direct the user to the settings dialog.
-        private static SpotDimensionType? ResolveType(Document doc, string uniqueId)
+        internal static SpotDimensionType? ResolveType(Document doc, string uniqueId)
         {
             // An empty or missing id means nothing configured; the caller treats null as the cue
             // to open settings.
@@ -248,7 +248,7 @@ namespace AnnoPro
         /// Sources are tried in order and a later one is used only if earlier ones produced no
         /// references at all: family references, then host-object faces, then raw geometry.
         /// </summary>
-        private static void GetTopBottomRefs(Element elem, List<Reference> top, List<Reference> bot)
+        internal static void GetTopBottomRefs(Element elem, List<Reference> top, List<Reference> bot)
         {
             if (elem is FamilyInstance fi)
             {
@@ -305,7 +305,7 @@ namespace AnnoPro
         // Projects bounding boxes into view coordinates, keeps only walls in the nearest layer,
         // and removes other elements whose footprint is completely covered by a front wall.
         // Uses Transform.Inverse (world→view) so it works for any elevation/section orientation.
-        private static List<Element> FilterOccluded(List<Element> elems, Transform viewInv)
+        internal static List<Element> FilterOccluded(List<Element> elems, Transform viewInv)
         {
             // Project each element's 8 BBX corners into view coordinates:
             //   Viewed.X = local Right (screen horizontal)
