@@ -4,6 +4,9 @@ namespace Autodesk.Revit.DB
     /// <summary>A model, detail or boundary line: its curve is its geometry (the box around it gives its bounding box).</summary>
     public partial class CurveElement : Element
     {
+        /// <summary>Moving or turning a line moves its curve (ElementTransformUtils, groups).</summary>
+        internal override void TransformBy(Transform t) => curve = curve.CreateTransformed(t);
+
         internal Curve curve;
         internal SketchPlane sketchPlane;
         internal BuiltInCategory cat = BuiltInCategory.OST_Lines;

@@ -7,6 +7,9 @@ namespace Autodesk.Revit.DB
 {
     public partial class Document
     {
+        /// <summary>Nothing is derived lazily here: every result is computed when read, so there is nothing to update.</summary>
+        public void Regenerate() => CheckModifiable();
+
         internal SortedDictionary<long, Element> elements = new();
         internal Dictionary<ElementTypeGroup, ElementId> defaults = new();
         internal Dictionary<long, Category> categories = new();
