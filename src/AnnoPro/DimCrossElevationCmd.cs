@@ -36,8 +36,7 @@ namespace AnnoPro
 
 				// The box's eight corners in view coordinates give its extent across the view and its bottom.
 				BoundingBoxXYZ sb = scopeBox.get_BoundingBox(null);
-				var corners = Enumerable.Range(0, 8).Select(i => toView.OfPoint(sb.Transform.OfPoint(new XYZ(
-					(i & 1) == 0 ? sb.Min.X : sb.Max.X, (i & 2) == 0 ? sb.Min.Y : sb.Max.Y, (i & 4) == 0 ? sb.Min.Z : sb.Max.Z)))).ToList();
+				XYZ[] corners = SpotElevCmd.AllCorners(sb, toView.Multiply(sb.Transform));
 				double x0 = corners.Min(p => p.X), x1 = corners.Max(p => p.X), bottom = corners.Min(p => p.Y);
 
 				DimSession session = AnnotationEngine.ClassifyElements(

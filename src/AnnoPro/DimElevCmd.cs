@@ -89,8 +89,7 @@ namespace AnnoPro
         {
             BoundingBoxXYZ bb = e.get_BoundingBox(null);
             if (bb == null) return null;
-            var c = Enumerable.Range(0, 8).Select(i => viewInv.OfPoint(new XYZ(
-                (i & 1) == 0 ? bb.Min.X : bb.Max.X, (i & 2) == 0 ? bb.Min.Y : bb.Max.Y, (i & 4) == 0 ? bb.Min.Z : bb.Max.Z))).ToList();
+            XYZ[] c = SpotElevCmd.AllCorners(bb, viewInv);
             return (new XYZ(c.Min(p => p.X), c.Min(p => p.Y), c.Min(p => p.Z)), new XYZ(c.Max(p => p.X), c.Max(p => p.Y), c.Max(p => p.Z)));
         }
     }

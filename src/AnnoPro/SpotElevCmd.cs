@@ -381,7 +381,7 @@ namespace AnnoPro
             return filtered;
         }
 
-        private static XYZ[] AllCorners(BoundingBoxXYZ bb, Transform t) => new[]
+        internal static XYZ[] AllCorners(BoundingBoxXYZ bb, Transform t) => new[]
         {
             t.OfPoint(new XYZ(bb.Min.X, bb.Min.Y, bb.Min.Z)),
             t.OfPoint(new XYZ(bb.Max.X, bb.Min.Y, bb.Min.Z)),
