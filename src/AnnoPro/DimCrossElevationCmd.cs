@@ -57,6 +57,8 @@ namespace AnnoPro
 					CreationService.DeleteModelLines(doc, new List<ElementId> { guide.Id });
 				}
 
+				// A face met by several guide lines is kept once.
+				refs = ReferenceService.RemoveDuplicateReferences(doc, refs);
 				if (refs.Count < 2)
 				{
 					TaskDialog.Show("Dim Across Elevation", "No walls or mullions to dimension across the box.");

@@ -24,6 +24,8 @@ public partial class SettingsPanel : UserControl, IDockablePaneProvider
     private readonly ExternalEvent _batchEvent;
     // Set while the pane fills a list itself, so selection handlers ignore it.
     private bool _loading;
+    // The API key as the pane last showed or saved it; the chat's dialog may have set a newer one.
+    private string _shownApiKey = "";
 
     public SettingsPanel()
     {
@@ -87,7 +89,7 @@ public partial class SettingsPanel : UserControl, IDockablePaneProvider
         chkTagWindows.IsChecked = AppConfig.TagWindows;
         txtMinRoomArea.Text = Format(AppConfig.MinRoomArea / SquareFeetPerSquareMetre);
         txtVGFilter.Text = AppConfig.VGFilterString;
-        txtApiKey.Text = AppConfig.ClaudeApiKey;
+        txtApiKey.Text = _shownApiKey = AppConfig.ClaudeApiKey;
     }
 
     // Switching the unit converts the lengths as typed.
@@ -133,7 +135,8 @@ public partial class SettingsPanel : UserControl, IDockablePaneProvider
         AppConfig.RoomFamily2UniqueId = ChosenUid(cmbRoomFamily2, AppConfig.RoomFamily2UniqueId);
         AppConfig.RoomFamily3UniqueId = ChosenUid(cmbRoomFamily3, AppConfig.RoomFamily3UniqueId);
         AppConfig.VGFilterString = txtVGFilter.Text;
-        AppConfig.ClaudeApiKey = txtApiKey.Text.Trim();
+        if (txtApiKey.Text != _shownApiKey)
+            AppConfig.ClaudeApiKey = (_shownApiKey = txtApiKey.Text).Trim();
         AppConfig.Save();
     }
 

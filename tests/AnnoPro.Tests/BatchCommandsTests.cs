@@ -116,6 +116,38 @@ public class BatchCommandsTests
     }
 
     [Fact]
+    public void DimOuterWalls_InScopeBox_WallLeavingTheBoxEndsAsWhenPicked()
+    {
+        // The 30 x 20 ft box with a scope box around its west part: the south wall leaves the box
+        // and meets the east wall outside it.
+        const string json = """
+            {"levels":[{"id":10,"name":"L1","elevation":0}],
+             "types":[{"id":100,"kind":"WallType","name":"W","wallKind":"Basic","function":"Exterior","width":1},
+                      {"id":102,"kind":"DimensionType","name":"D"}],
+             "views":[{"id":200,"kind":"FloorPlan","name":"L1","level":10,"scale":100}],
+             "walls":[{"id":1,"type":100,"start":[30,0],"end":[0,0],"level":10,"height":10},
+                      {"id":3,"type":100,"start":[0,0],"end":[0,20],"level":10,"height":10},
+                      {"id":4,"type":100,"start":[0,20],"end":[30,20],"level":10,"height":10},
+                      {"id":5,"type":100,"start":[30,20],"end":[30,0],"level":10,"height":10}],
+             "scopeBoxes":[{"id":70,"name":"SB","min":[-5,-5,0],"max":[20,25,30],"rotation":0}],
+             "defaults":{"LinearDimensionType":102},"activeView":200}
+            """;
+        static IEnumerable<string> South(Document d) =>
+            Of<Dimension>(d, 200).Where(x => ((Line)x.Curve).Origin.Y < 0).Select(Values);
+        Config.UseScopeBoxMode = false;
+        var picked = TestSetup.Load(json);
+        Picks.Elements.Enqueue(new List<long> { 1 });
+        Assert.Equal(Result.Succeeded, TestSetup.Run(picked, "AnnoPro.DimOuterWalls"));
+
+        var boxed = TestSetup.Load(json);
+        DimOuterWalls.RunScopeBoxOnView(boxed, (ViewPlan)boxed.ActiveView, boxed.GetElement(new ElementId(70)));
+
+        // Corner to corner: -0.5 .. 30.5.
+        Assert.Equal(new[] { "9449" }, South(boxed));
+        Assert.Equal(South(picked), South(boxed));
+    }
+
+    [Fact]
     public void SpotPlan_SpotsTheFloorTopInPickedRoomsOfAtLeastMinArea()
     {
         var doc = Model();

@@ -63,6 +63,28 @@ public class ElevationCommandsTests
     }
 
     [Fact]
+    public void DimAcrossElev_OneWallMetByTwoGuideLines_GetsItsThickness()
+    {
+        // A 0.5 ft partition seen end-on, in the box with the 8 ft wall it meets across the view.
+        var doc = TestSetup.Load("""
+            {"levels":[{"id":10,"name":"L1","elevation":0}],
+             "types":[{"id":100,"kind":"WallType","name":"W","width":1},{"id":101,"kind":"WallType","name":"P","width":0.5},
+                      {"id":102,"kind":"DimensionType","name":"D"}],
+             "views":[{"id":201,"kind":"Elevation","name":"South","origin":[0,-40,0],"right":[1,0,0],"up":[0,0,1],"min":[-20,-5,-60],"max":[20,30,0]}],
+             "walls":[{"id":1,"type":100,"start":[10,5],"end":[-10,5],"level":10,"height":8},
+                      {"id":2,"type":101,"start":[0,0],"end":[0,10],"level":10,"height":10}],
+             "scopeBoxes":[{"id":70,"name":"SB","min":[-2,-2,0],"max":[2,12,12]}],
+             "defaults":{"LinearDimensionType":102},"activeView":201}
+            """);
+        Config.SelectedScopeBoxUniqueId = "";
+        Picks.Elements.Enqueue(new List<long> { 70 });
+
+        Assert.Equal(Result.Succeeded, TestSetup.Run(doc, "AnnoPro.DimCrossElevationCmd"));
+
+        Assert.Equal("152", Values(Assert.Single(Of<Dimension>(doc))));
+    }
+
+    [Fact]
     public void DimLevels_OneStringBetweenTheLevels_AtTheCropEdge()
     {
         var doc = Model();

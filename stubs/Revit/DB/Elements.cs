@@ -110,6 +110,8 @@ namespace Autodesk.Revit.DB
         internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Walls;
 
         public WallType WallType { get => Document?.GetElement(typeId) as WallType; set => ChangeTypeId(value.Id); }
+        /// <summary>The wall type's name, as the host gives it.</summary>
+        public override string Name => WallType?.Name ?? "";
         public double Width => WallType?.Width ?? 0;
         public bool Flipped => flipped;
 

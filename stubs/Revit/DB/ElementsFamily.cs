@@ -64,6 +64,8 @@ namespace Autodesk.Revit.DB
         internal override bool DependsOn(ElementId id) => id == hostId || base.DependsOn(id);
 
         public FamilySymbol Symbol { get => Document?.GetElement(typeId) as FamilySymbol; set => ChangeTypeId(value.Id); }
+        /// <summary>The family type's name, as the host gives it.</summary>
+        public override string Name => Symbol?.Name ?? "";
         public Element Host => Document?.GetElement(hostId);
         LocationPoint Lp => (LocationPoint)Location;
         public Room Room => Document?.All.OfType<Room>().FirstOrDefault(r => r.IsPointInRoom(Center));
