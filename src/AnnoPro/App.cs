@@ -339,7 +339,8 @@ namespace AnnoPro
             var combo = sender as ComboBox;
             if (combo?.Current == null) return;
             // The member Name holds the element UniqueId, set in LoadScopeBoxes, not the display
-            // text.
+            // text. A listed box that is not in the active document changes nothing.
+            if (e.Application?.ActiveUIDocument?.Document?.GetElement(combo.Current.Name) == null) return;
             AppConfig.AppConfig.SelectedScopeBoxUniqueId = combo.Current.Name;
             if (!AppConfig.AppConfig.UseScopeBoxMode)
             {
@@ -355,7 +356,7 @@ namespace AnnoPro
         /// <summary>
         /// Only scope boxes not already in the combo are appended. Boxes from earlier documents, or
         /// deleted boxes, stay listed, so the UniqueId read on selection may not exist in the
-        /// active document.
+        /// active document; OnScopeBoxChanged then ignores the pick.
         /// </summary>
         private static void LoadScopeBoxes(Autodesk.Revit.DB.Document doc)
         {

@@ -72,8 +72,9 @@ namespace AnnoPro
             if (!httpResp.IsSuccessStatusCode)
             {
                 // Error bodies are parsed as a response so the error message can be reported; if
-                // none is found the raw body is used.
-                var errBody = JsonSerializer.Deserialize<ClaudeResponse>(body);
+                // none is found, or the body is not JSON, the raw body is used.
+                ClaudeResponse? errBody = null;
+                try { errBody = JsonSerializer.Deserialize<ClaudeResponse>(body); } catch (JsonException) { }
                 string msg  = errBody?.Error?.Message ?? body;
                 // Both the status code and the message end up in the exception text.
                 throw new HttpRequestException($"Claude API {(int)httpResp.StatusCode}: {msg}");

@@ -12,15 +12,16 @@ namespace AnnoPro
         public static void CreateContinuousDimension(Document doc, View view, List<Reference> references, Line line)
         {
 
-            if (references == null || references.Count < 2)
+            // Duplicates are removed first so the same reference is not repeated in the array, and
+            // only distinct references count towards the two that a dimension needs.
+            List<Reference> RefToDim = ReferenceService.RemoveDuplicateReferences(doc, references);
+
+            if (RefToDim == null || RefToDim.Count < 2)
             {
                 TaskDialog.Show("Alert", "Not sufficient number of refrences");
                 throw new ArgumentException("At least two references are required for a dimension");
 
             }
-
-            // Duplicates are removed first so the same reference is not repeated in the array.
-            List<Reference> RefToDim = ReferenceService.RemoveDuplicateReferences(doc, references);
 
             ReferenceArray doRefArr = new ReferenceArray();
 
@@ -35,9 +36,9 @@ namespace AnnoPro
             {
                 transaction.Start();
 
-                // Checks the original count, not the count after duplicates are removed; with two
-                // references the dimension needs no segment filtering and is committed at once.
-                if (references.Count == 2)
+                // With two distinct references the dimension needs no segment filtering and is
+                // committed at once.
+                if (RefToDim.Count == 2)
                 {
                     doc.Create.NewDimension(view, line, doRefArr);
                     transaction.Commit();

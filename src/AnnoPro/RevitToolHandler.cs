@@ -204,7 +204,7 @@ namespace AnnoPro
                 {
                     StorageType.String => p.AsString(),
                     StorageType.Integer => p.AsInteger().ToString(),
-                    StorageType.Double => System.Math.Round(p.AsDouble(), 6).ToString(),
+                    StorageType.Double => System.Math.Round(p.AsDouble(), 6).ToString(System.Globalization.CultureInfo.InvariantCulture),
                     StorageType.ElementId => p.AsElementId().Value.ToString(),
                     _ => null
                 };
@@ -308,12 +308,13 @@ namespace AnnoPro
             t.Start();
 
             // String parameters take the value as is; integer and double values must parse, and
-            // doubles are set in internal units. ElementId parameters always fail.
+            // doubles (with a decimal point, whatever the machine's culture) are set in internal
+            // units. ElementId parameters always fail.
             bool success = p.StorageType switch
             {
                 StorageType.String => p.Set(value),
                 StorageType.Integer => int.TryParse(value, out int intVal) && p.Set(intVal),
-                StorageType.Double => double.TryParse(value, out double dblVal) && p.Set(dblVal),
+                StorageType.Double => double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double dblVal) && p.Set(dblVal),
                 _ => false
             };
 

@@ -331,8 +331,8 @@ namespace AnnoPro
             // "Nearest layer" = within (largest wall thickness + 0.5 ft) of the overall minimum depth.
             var walls    = info.Where(b => b.elem is Wall).ToList();
             // With no walls, minDepth is MaxValue so no wall is ever "front"; walls list is empty
-            // anyway, so non-wall elements are never occluded and hosted doors and windows are
-            // dropped only because their host is not in frontWallIds.
+            // anyway, so non-wall elements are never occluded, and doors and windows whose host
+            // wall was not given are kept.
             double minDepth = walls.Count > 0 ? walls.Min(b => b.zMin) : double.MaxValue;
             // Wall.Width is in internal feet; 0.5 is used only when no walls were selected, giving
             // a layer tolerance of 1.0 ft. Example: thickest wall 1.0 ft gives layerTol 1.5 ft, so
@@ -357,15 +357,19 @@ namespace AnnoPro
                 if (elem is FamilyInstance fi)
                 {
                     // A door or window whose host wall lies behind the front layer is dropped even
-                    // if nothing covers it on screen, because its host wall was dropped too.
-                    if (fi.Host is Wall host)
+                    // if nothing covers it on screen, because its host wall was dropped too. One
+                    // whose host wall was not given is judged below, like the other elements.
+                    if (fi.Host is Wall host && walls.Any(wb => wb.elem.Id == host.Id))
                     {
                         if (frontWallIds.Contains(host.Id)) filtered.Add(elem);
                         continue;
                     }
                     // Family instances without a wall host — always keep
-                    filtered.Add(elem);
-                    continue;
+                    if (!(fi.Host is Wall))
+                    {
+                        filtered.Add(elem);
+                        continue;
+                    }
                 }
 
                 // Other elements — check if a front wall covers its footprint

@@ -14,8 +14,8 @@ namespace AnnoPro
     {
         /// <summary>
         /// Returns the exterior and interior side faces of a straight wall, or an empty list when
-        /// the line is curved, the wall is curved, the two are not perpendicular, or the line's box
-        /// misses the wall's box.
+        /// the line is curved, the element is not a wall, the wall is curved, the two are not
+        /// perpendicular, or the line's box misses the wall's box.
         /// </summary>
         public static List<Reference> GetPerpendicularReferences(ModelLine modelLine, Element element)
         {
@@ -34,9 +34,9 @@ namespace AnnoPro
                 TaskDialog.Show("Error", "The line is not a straight line.");
                 return references;
             }
-            // Only the straight-location case is measured; an arc wall gives an empty list without
-            // a message, unlike a curved line.
-            Curve wallCurve = (wall.Location as LocationCurve).Curve;
+            // Only the straight-location case is measured; an arc wall or an element that is not a
+            // wall gives an empty list without a message, unlike a curved line.
+            Curve wallCurve = (wall?.Location as LocationCurve)?.Curve;
             XYZ wallVector = null;
             if (wallCurve is Line wLine)
             {

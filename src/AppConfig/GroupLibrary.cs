@@ -29,6 +29,8 @@ public static class GroupLibrary
     /// Load is called again.
     /// </summary>
     private static List<GroupLibraryEntry>? _entries;
+    /// <summary>Why the library file could not be read on the last Load, or null.</summary>
+    private static System.Exception? _readError;
 
     public static List<GroupLibraryEntry> Entries
     {
@@ -37,17 +39,25 @@ public static class GroupLibrary
 
     public static void Load()
     {
-        // A missing file, unreadable or malformed JSON, or a null literal all give an empty list.
+        // A missing file, unreadable or malformed JSON, or a null literal all give an empty list;
+        // a file that could not be read is remembered so that Save does not overwrite it.
+        _readError = null;
         if (!File.Exists(JsonPath)) { _entries = new(); return; }
         try { _entries = JsonSerializer.Deserialize<List<GroupLibraryEntry>>(File.ReadAllText(JsonPath)) ?? new(); }
-        catch { _entries = new(); }
+        catch (System.Exception ex) { _entries = new(); _readError = ex; }
     }
 
     /// <summary>
-    /// Unlike AppConfig.Save, IO errors propagate to the caller.
+    /// Unlike AppConfig.Save, IO errors propagate to the caller. A library file that could not be
+    /// read is left as it is: Save throws, and the next access reads the file again.
     /// </summary>
     public static void Save()
     {
+        if (_readError != null)
+        {
+            _entries = null;
+            throw new IOException($"The group library {JsonPath} could not be read and was left unchanged: {_readError.Message}", _readError);
+        }
         if (!Directory.Exists(LibraryDir)) Directory.CreateDirectory(LibraryDir);
         var json = JsonSerializer.Serialize(Entries, new JsonSerializerOptions { WriteIndented = true });
         File.WriteAllText(JsonPath, json);

@@ -85,6 +85,12 @@ public class ChatToolsTests
             Call("set_parameter_value", """{"element_id":1,"parameter_name":"Category","value":"x"}""").GetProperty("error").GetString());
         Assert.Equal("Parameter 'Nope' not found on element 1.",
             Call("set_parameter_value", """{"element_id":1,"parameter_name":"Nope","value":"x"}""").GetProperty("error").GetString());
+        // A decimal point is read as one on a machine whose culture writes a decimal comma.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { Assert.True(Call("set_parameter_value", """{"element_id":1,"parameter_name":"Base Offset","value":"0.5"}""").TryGetProperty("success", out _)); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        Assert.Equal(0.5, _doc.GetElement(new ElementId(1)).LookupParameter("Base Offset").AsDouble());
         // A missing property in the input becomes an error object, not an exception.
         Assert.True(Call("set_parameter_value", """{"element_id":1}""").TryGetProperty("error", out _));
     }

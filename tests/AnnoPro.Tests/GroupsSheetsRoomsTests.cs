@@ -52,6 +52,21 @@ public class GroupsSheetsRoomsTests
     }
 
     [Fact]
+    public void SaveGroup_LeavesALibraryFileThatCouldNotBeRead()
+    {
+        var doc = TestSetup.Load(Model);
+        Directory.CreateDirectory(GroupLibrary.LibraryDir);
+        File.WriteAllText(GroupLibrary.JsonPath, "[{\"Name\":\"Kitchen\",");
+        try
+        {
+            GroupLibrary.Load();
+            Assert.Throws<IOException>(() => SaveGroupCmd.SaveToLibrary(doc, (Group)doc.GetElement(new ElementId(95)), "Bath"));
+            Assert.Equal("[{\"Name\":\"Kitchen\",", File.ReadAllText(GroupLibrary.JsonPath));
+        }
+        finally { File.Delete(GroupLibrary.JsonPath); GroupLibrary.Load(); }
+    }
+
+    [Fact]
     public void SaveGroup_RefusesAViewThatIsNotAPlan()
     {
         var doc = TestSetup.Load(Model);

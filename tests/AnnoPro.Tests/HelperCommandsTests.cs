@@ -60,6 +60,19 @@ public class HelperCommandsTests
     }
 
     [Fact]
+    public void MergeDims_TwoStringsOverTheSameReferences_LeaveOneString()
+    {
+        // 94 moved into the active view: a second string over 1|2, on 97's line.
+        var doc = TestSetup.Load(DimsModel.Replace("\"view\":201", "\"view\":200"));
+
+        Assert.Equal(Result.Succeeded, Run(doc, "DimJoinCmd", new long[] { 97, 94 }));
+
+        var merged = Assert.Single(Dims(doc), d => d.Id.Value > 99);
+        Assert.Equal(new[] { 1L, 2 }, merged.References.Cast<Reference>().Select(r => r.ElementId.Value));
+        Assert.Equal("3048", merged.ValueString);
+    }
+
+    [Fact]
     public void MergeDims_RefusesStringsThatAreNotParallel()
     {
         var doc = TestSetup.Load(DimsModel);

@@ -45,6 +45,20 @@ public class SpotElevTests
     }
 
     [Fact]
+    public void ADoorPickedWithoutItsWallGetsItsSpots()
+    {
+        var doc = TestSetup.Load(Model);
+        AppConfig.AppConfig.UseScopeBoxMode = false;
+        AppConfig.AppConfig.SpotProjectTypeUniqueId = doc.GetElement(new ElementId(102)).UniqueId;
+        Picks.Elements.Enqueue(new long[] { 4 });
+
+        Assert.Equal(Result.Succeeded, TestSetup.Run(doc, "AnnoPro.SpotElevCmd"));
+
+        var spots = new FilteredElementCollector(doc).OfClass(typeof(SpotDimension)).Cast<SpotDimension>();
+        Assert.Equal(new[] { 0.5, 7.5 }, spots.Select(s => Math.Round(s.Origin.Z, 6)).OrderBy(z => z));
+    }
+
+    [Fact]
     public void RefusesAPlanView()
     {
         var doc = TestSetup.Load(Model);

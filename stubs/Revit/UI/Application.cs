@@ -145,7 +145,13 @@ namespace Autodesk.Revit.UI.Events
         public View CurrentActiveView { get; }
     }
 
-    public partial class ComboBoxCurrentChangedEventArgs : EventArgs
+    /// <summary>Ribbon item events carry the last opened UIApplication.</summary>
+    public partial class RibbonItemEventArgs : EventArgs
+    {
+        public UIApplication Application { get; } = RevitStandIn.Host.Current;
+    }
+
+    public partial class ComboBoxCurrentChangedEventArgs : RibbonItemEventArgs
     {
         internal ComboBoxCurrentChangedEventArgs(ComboBoxMember oldValue, ComboBoxMember newValue) { OldValue = oldValue; NewValue = newValue; }
         public ComboBoxMember OldValue { get; }
