@@ -26,11 +26,11 @@ namespace AnnoPro
                     session.WallIds.Add(element.Id);
                 else if (element is Mullion && AppConfig.AppConfig.DimMullions)
                     session.MullionIds.Add(element.Id);
-                else if (element is FamilyInstance room_b && room_b.Category.BuiltInCategory == BuiltInCategory.OST_Doors && AppConfig.AppConfig.DimDoors)
+                else if (element is FamilyInstance door && door.Category.BuiltInCategory == BuiltInCategory.OST_Doors && AppConfig.AppConfig.DimDoors)
                     session.DoorIds.Add(element.Id);
-                else if (element is FamilyInstance room_w && room_w.Category.BuiltInCategory == BuiltInCategory.OST_Windows && AppConfig.AppConfig.DimWindows)
+                else if (element is FamilyInstance window && window.Category.BuiltInCategory == BuiltInCategory.OST_Windows && AppConfig.AppConfig.DimWindows)
                     session.WindowIds.Add(element.Id);
-                else if (element is FamilyInstance room_c && (room_c.Category.BuiltInCategory == BuiltInCategory.OST_Columns || room_c.Category.BuiltInCategory == BuiltInCategory.OST_StructuralColumns) && AppConfig.AppConfig.DimColumns)
+                else if (element is FamilyInstance column && (column.Category.BuiltInCategory == BuiltInCategory.OST_Columns || column.Category.BuiltInCategory == BuiltInCategory.OST_StructuralColumns) && AppConfig.AppConfig.DimColumns)
                     session.ColumnIds.Add(element.Id);
             }
             return session;
@@ -68,7 +68,7 @@ namespace AnnoPro
                 XYZ lineDir = ((Line)modelLineCurve).Direction;
                 // Position of a reference along the line, used as the sort key: the projection of
                 // its point onto the line direction, measured from the start point.
-                double YorS(Reference r)
+                double PositionAlongLine(Reference r)
                 {
                     XYZ pt = r.GlobalPoint;
                     // References without a global point fall back first to the centre of the
@@ -94,7 +94,7 @@ namespace AnnoPro
                     return pt == null ? 0.0 : (pt - lineStart).DotProduct(lineDir);
                 }
                 // Null references are dropped before sorting so OrderBy never sees them.
-                return allReferences.Where(r => r != null).OrderBy((Func<Reference, double>)YorS).ToList();
+                return allReferences.Where(r => r != null).OrderBy(PositionAlongLine).ToList();
             }
             catch (Exception ex)
             {

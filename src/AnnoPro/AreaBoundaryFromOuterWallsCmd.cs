@@ -252,7 +252,7 @@ namespace AnnoPro
             // Step 3 — snap sequential endpoints that nearly coincide
             //          to eliminate tiny gaps from slight angular mismatches
             // ─────────────────────────────────────────────────────────────────
-            var tols = new List<XYZ>();
+            var clusterPoints = new List<XYZ>();
             var indices = new int[2 * n];
 
             for (int i = 0; i < 2 * n; i++)
@@ -263,12 +263,12 @@ namespace AnnoPro
                 if (pt == null) { indices[i] = -1; continue; }
 
                 int matched = -1;
-                for (int j = 0; j < tols.Count; j++)
+                for (int j = 0; j < clusterPoints.Count; j++)
                 {
                     // Points within 0.1 ft merge greedily into the first cluster found. Each merge
                     // averages the stored point with the new one, so later points weigh more and
                     // the result depends on wall order.
-                    if (tols[j].DistanceTo(pt) < 0.1)
+                    if (clusterPoints[j].DistanceTo(pt) < 0.1)
                     {
                         matched = j;
                         break;
@@ -277,15 +277,15 @@ namespace AnnoPro
 
                 if (matched < 0)
                 {
-                    matched = tols.Count;
-                    tols.Add(pt);
+                    matched = clusterPoints.Count;
+                    clusterPoints.Add(pt);
                 }
                 else
                 {
                     // Snap existing entry to the midpoint.
-                    var prev = tols[matched];
+                    var prev = clusterPoints[matched];
                     // Z is reset to the level elevation so merged points stay on the sketch plane.
-                    tols[matched] = new XYZ(
+                    clusterPoints[matched] = new XYZ(
                         (prev.X + pt.X) / 2,
                         (prev.Y + pt.Y) / 2,
                         levelElevation);
@@ -303,8 +303,8 @@ namespace AnnoPro
                 // A negative index marks an endpoint that never got a cluster.
                 if (si < 0 || ei < 0) continue;
 
-                XYZ s = tols[si];
-                XYZ e = tols[ei];
+                XYZ s = clusterPoints[si];
+                XYZ e = clusterPoints[ei];
 
                 // After snapping, both ends of a short wall can land in one cluster and collapse
                 // to a near-zero length.

@@ -53,9 +53,7 @@ namespace AnnoPro
         // ===================================================================================================================================
         public static void CreateACircle(Document doc, XYZ point, double radius = 5)
         {
-            XYZ center = point;
-
-            Plane design = Plane.CreateByNormalAndOrigin(XYZ.BasisZ, center);
+            Plane plane = Plane.CreateByNormalAndOrigin(XYZ.BasisZ, point);
 
             // Start angle and end angle, for a full circle:
             double startAngle = 0;
@@ -63,7 +61,7 @@ namespace AnnoPro
             double endAngle = 2 * System.Math.PI;
 
             // Create the circle
-            Arc circle = Arc.Create(design, radius, startAngle, endAngle);
+            Arc circle = Arc.Create(plane, radius, startAngle, endAngle);
 
             // Start a transaction to modify the model
             using (Transaction trans = new Transaction(doc, "Create Circle"))

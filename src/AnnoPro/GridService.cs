@@ -12,7 +12,7 @@ internal class GridService
     /// Returns two lists: lines placed along X positions (vertical), then lines placed along Y
     /// positions (horizontal). Must run inside an open transaction because model lines are created.
     /// </summary>
-    public static List<ElementId>[] CreateModellineGrid(Document doc, double scale, XYZ point1, XYZ point2, double cutPlan, List<ElementId> wallIds, Transform? viewT = null)
+    public static List<ElementId>[] CreateModellineGrid(Document doc, double scale, XYZ point1, XYZ point2, double cutPlane, List<ElementId> wallIds, Transform? viewT = null)
     {
         var listIdOX = new List<ElementId>();
         var listIdOY = new List<ElementId>();
@@ -27,8 +27,8 @@ internal class GridService
         var cropMinY = Math.Min(point1.Y, point2.Y);
         var cropMaxY = Math.Max(point1.Y, point2.Y);
 
-        var svxSet = viewT?.BasisX ?? XYZ.BasisX;
-        var svySet = viewT?.BasisY ?? XYZ.BasisY;
+        var viewXAxis = viewT?.BasisX ?? XYZ.BasisX;
+        var viewYAxis = viewT?.BasisY ?? XYZ.BasisY;
 
         // Store wall info: (midpoint, minCoord, maxCoord, wallLength)
         var wallsAlongX = new List<(double posX, double minX, double maxX, double wallLength)>();
@@ -46,8 +46,8 @@ internal class GridService
                 continue;
 
             var dir = line.Direction.Normalize();
-            var dotX = Math.Abs(dir.DotProduct(svxSet));
-            var dotY = Math.Abs(dir.DotProduct(svySet));
+            var dotX = Math.Abs(dir.DotProduct(viewXAxis));
+            var dotY = Math.Abs(dir.DotProduct(viewYAxis));
 
             // Walls more than 60 degrees off both view axes are ignored.
             if (dotX < 0.5 && dotY < 0.5)
@@ -105,8 +105,8 @@ internal class GridService
         // Create modellines across the crop region, moved clear of parallel walls
         foreach (var x in gridPositionsX)
         {
-            var pt1World = ToWorld(new XYZ(x, cropMinY, 0), viewT, cutPlan);
-            var pt2World = ToWorld(new XYZ(x, cropMaxY, 0), viewT, cutPlan);
+            var pt1World = ToWorld(new XYZ(x, cropMinY, 0), viewT, cutPlane);
+            var pt2World = ToWorld(new XYZ(x, cropMaxY, 0), viewT, cutPlane);
             var tempLine = Line.CreateBound(pt1World, pt2World);
             var safeLine = GetNonIntersectingGridLine(doc, tempLine, snapTol, wallIds);
 
@@ -116,8 +116,8 @@ internal class GridService
 
         foreach (var y in gridPositionsY)
         {
-            var pt1World = ToWorld(new XYZ(cropMinX, y, 0), viewT, cutPlan);
-            var pt2World = ToWorld(new XYZ(cropMaxX, y, 0), viewT, cutPlan);
+            var pt1World = ToWorld(new XYZ(cropMinX, y, 0), viewT, cutPlane);
+            var pt2World = ToWorld(new XYZ(cropMaxX, y, 0), viewT, cutPlane);
             var tempLine = Line.CreateBound(pt1World, pt2World);
             var safeLine = GetNonIntersectingGridLine(doc, tempLine, snapTol, wallIds);
 

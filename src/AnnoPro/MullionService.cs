@@ -44,8 +44,8 @@ namespace AnnoPro
                 XYZ mullionCenter = (bb.Min + bb.Max) / 2.0;
 
                 // Cast rays along the line's geometry curve direction.
-                Line lineFacingDirection = ((Curve)modelLine.GeometryCurve) as Line;
-                XYZ  lineDirection       = lineFacingDirection.Direction;
+                Line modelLineCurve = modelLine.GeometryCurve as Line;
+                XYZ  lineDirection  = modelLineCurve.Direction;
 
                 // Casting both ways along the line can collect the two opposite faces the line
                 // crosses, giving up to two references.
@@ -136,7 +136,7 @@ namespace AnnoPro
         /// </summary>
         public static bool IsNormalParallel(Document doc, Reference r, XYZ normal)
         {
-            BoundingBoxUV bboxUv1;
+            BoundingBoxUV bboxUv;
             Document document      = doc;
             GeometryObject gObj    = document.GetElement(r.ElementId).GetGeometryObjectFromReference(r);
             Face           face    = gObj as Face;
@@ -144,8 +144,8 @@ namespace AnnoPro
 
             if (face != null)
             {
-                bboxUv1 = face.GetBoundingBox();
-                UV uv    = bboxUv1 != null ? (bboxUv1.Min + bboxUv1.Max) / 2.0 : new UV(0, 0);
+                bboxUv = face.GetBoundingBox();
+                UV uv    = bboxUv != null ? (bboxUv.Min + bboxUv.Max) / 2.0 : new UV(0, 0);
                 refNormal = face.ComputeNormal(uv);
             }
 

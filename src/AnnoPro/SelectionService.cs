@@ -117,14 +117,13 @@ namespace AnnoPro
                     // Determine the normal of the 2D view and set the SketchPlane
                     if (activeView is ViewPlan viewPlan)
                     {
-                        XYZ origin1 = XYZ.Zero;
                         // A plan's sketch plane lies at the origin elevation, not at the level, so
                         // picked points take the plane's Z.
-                        Plane plane1 = Plane.CreateByNormalAndOrigin(viewPlan.ViewDirection, origin1);
+                        Plane plane = Plane.CreateByNormalAndOrigin(viewPlan.ViewDirection, XYZ.Zero);
 
                         // Create the SketchPlane and set it to the view
-                        SketchPlane sketchPlane1 = SketchPlane.Create(doc, plane1);
-                        activeView.SketchPlane = sketchPlane1;
+                        SketchPlane sketchPlane = SketchPlane.Create(doc, plane);
+                        activeView.SketchPlane = sketchPlane;
                     }
                     else
                     {
@@ -132,10 +131,10 @@ namespace AnnoPro
                         XYZ upDirection = activeView.UpDirection; // Up direction for the sketch plane
                         // The basis vectors are the view's right and up directions, so the plane's
                         // normal is their cross product and lies along the view direction.
-                        XYZ yAxis = upDirection.CrossProduct(viewDirection).Normalize();
+                        XYZ rightDirection = upDirection.CrossProduct(viewDirection).Normalize();
 
                         // Create a new plane based on the view's direction and up vector
-                        Plane plane = Plane.CreateByOriginAndBasis(XYZ.Zero, yAxis, upDirection);
+                        Plane plane = Plane.CreateByOriginAndBasis(XYZ.Zero, rightDirection, upDirection);
 
                         // Create the SketchPlane and set it to the view
                         SketchPlane sketchPlane = SketchPlane.Create(doc, plane);
