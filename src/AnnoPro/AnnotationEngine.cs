@@ -206,10 +206,10 @@ namespace AnnoPro
                     }
                     // A line whose reference list equals an earlier one in the same group would
                     // repeat a dimension string, so it is skipped.
-                    var distinctReferences = !previousReferences.Any(prev => LogicService.AreListsEqual<Reference>(allReferences, prev));
-                    if (distinctReferences && (modelLine.GeometryCurve as Line) != null)
+                    var distinctReferences = !previousReferences.Any(prev => LogicService.AreListsEqual(allReferences, prev));
+                    if (distinctReferences && modelLine.GeometryCurve is Line gridLine)
                     {
-                        DimService.CreateContinuousDimension(doc, activeView, allReferences, (modelLine.GeometryCurve as Line));
+                        DimService.CreateContinuousDimension(doc, activeView, allReferences, gridLine);
                         previousReferences.Add(allReferences);
                     }
                     // Each temporary line is deleted whether or not it produced a dimension,

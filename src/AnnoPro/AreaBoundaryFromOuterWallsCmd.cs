@@ -74,7 +74,7 @@ namespace AnnoPro
                     allWalls = pickedRefs
                         .Select(r => doc.GetElement(r) as Wall)
                         .Where(w => w != null)
-                        .ToList()!;
+                        .ToList();
                 }
 
                 // Trace the outer boundary

@@ -182,7 +182,7 @@ internal class GridService
 
         foreach (var wall in wallsToCheck)
         {
-            var wallCurve = wall!.Location as LocationCurve;
+            var wallCurve = wall.Location as LocationCurve;
             var wallLine = wallCurve?.Curve as Line;
             if (wallLine == null)
                 continue;

@@ -6,9 +6,9 @@ public static class LogicService
 {
     /// <summary>
     /// Compares two reference lists position by position, so the same references in another order
-    /// count as different; T is not used.
+    /// count as different.
     /// </summary>
-    public static bool AreListsEqual<T>(List<Reference> referenceList1, List<Reference> referenceList2)
+    public static bool AreListsEqual(List<Reference> referenceList1, List<Reference> referenceList2)
     {
         // Check if both lists are null
         if (referenceList1 == null && referenceList2 == null)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using A = Autodesk;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
@@ -137,8 +136,7 @@ namespace AnnoPro
         public static bool IsNormalParallel(Document doc, Reference r, XYZ normal)
         {
             BoundingBoxUV bboxUv;
-            Document document      = doc;
-            GeometryObject gObj    = document.GetElement(r.ElementId).GetGeometryObjectFromReference(r);
+            GeometryObject gObj    = doc.GetElement(r.ElementId).GetGeometryObjectFromReference(r);
             Face           face    = gObj as Face;
             XYZ            refNormal = null;
 
@@ -162,7 +160,7 @@ public static List<Reference> GetPerpendicularReferences(ModelLine modelLine, El
     List<Reference>  faceReferences = new List<Reference>();
 
     // Get the line curve
-    Curve lineCurve = modelLine.GeometryCurve as Curve;
+    Curve lineCurve = modelLine.GeometryCurve;
 
     BoundingBoxXYZ bboxXYZ = mullion.get_BoundingBox(null);
     if (bboxXYZ == null)
@@ -182,11 +180,7 @@ public static List<Reference> GetPerpendicularReferences(ModelLine modelLine, El
         return faceReferences;
     }
 
-    if (lineCurve is Line)
-    {
-        XYZ lineDirection1 = (lineCurve as Line).Direction;
-    }
-    else
+    if (lineCurve is not Line)
     {
         // A curved line stops processing here and shows a dialog to the user instead of logging.
         TaskDialog.Show("Error", "The line is not a straight line.");
@@ -194,14 +188,10 @@ public static List<Reference> GetPerpendicularReferences(ModelLine modelLine, El
     }
 
     Curve mullionCurve = mullion.LocationCurve;
-    if (mullionCurve == (GeometryObject)null)
+    if (mullionCurve == null)
         throw new ArgumentNullException(nameof(mullionCurve));
 
-    if (mullionCurve is Line)
-    {
-        XYZ lineDirection2 = (mullionCurve as Line).Direction;
-    }
-    else
+    if (mullionCurve is not Line)
     {
         // Curved mullions return an empty list because the ray casting assumes a straight mullion.
         return faceReferences;

@@ -24,14 +24,9 @@ namespace AnnoPro
             Reference reference = null;
             try
             {
-                ModelCurve modelCurve = modelLine as ModelCurve;
-                if (modelCurve != null)
+                if (modelLine.GeometryCurve is Line)
                 {
-                    CurveElement curveElement = modelCurve as CurveElement;
-                    if (curveElement != null && curveElement.GeometryCurve is Line line)
-                    {
-                        reference = new Reference(modelCurve);
-                    }
+                    reference = new Reference(modelLine);
                 }
             }
             catch (Exception ex)
@@ -97,12 +92,8 @@ namespace AnnoPro
                 return coordinateA.CompareTo(coordinateB);
             });
             ReferenceArray sortedReferenceArray = new ReferenceArray();
-            double lineLabelIndex = 0;
             foreach (Reference reference in tempRefArray)
             {
-                lineLabelIndex = lineLabelIndex + 1;
-                XYZ point = GetPointFromReference(doc, reference);
-
                 sortedReferenceArray.Append(reference);
             }
             return sortedReferenceArray;
@@ -291,14 +282,14 @@ namespace AnnoPro
                         {
                             // For Locationpoint, use the structural position
                             Location location = element.Location;
-                            if (location is LocationPoint)
+                            if (location is LocationPoint locationPoint)
                             {
-                                pointToCompare = (location as LocationPoint).Point;
+                                pointToCompare = locationPoint.Point;
                             }
                             // For LocationCurve, use the midpoint
-                            else if (location is LocationCurve)
+                            else if (location is LocationCurve locationCurve)
                             {
-                                pointToCompare = (location as LocationCurve).Curve.Evaluate(0.5, true);
+                                pointToCompare = locationCurve.Curve.Evaluate(0.5, true);
                             }
                             // For anything else with a location, try to get bounding box center as fallback
                             else

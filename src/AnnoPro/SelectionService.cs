@@ -21,11 +21,9 @@ namespace AnnoPro
 
         public static IList<Element> GetElementsInBoundingBox(Document doc, BoundingBoxXYZ boundingBox, View floorPlanView)
         {
-            (XYZ bbMin_pt, XYZ bbMax_pt) = (boundingBox.Min, boundingBox.Max);
-
             // The outline is built from Min and Max as stored, without the box's Transform, so it
             // is only correct for a box already in model coordinates.
-            Outline outline = new Outline(bbMin_pt, bbMax_pt);
+            Outline outline = new Outline(boundingBox.Min, boundingBox.Max);
             BoundingBoxIntersectsFilter bbFilter = new BoundingBoxIntersectsFilter(outline);
             // Scoping the collector to the view keeps only elements visible in that view, so
             // hidden or cropped-out elements are never returned.
@@ -35,7 +33,7 @@ namespace AnnoPro
                 .WherePasses(bbFilter);
 
             // Filter by level of the floor plan view, always keeping curtain wall mullions
-            var levelId = floorPlanView as ViewPlan is ViewPlan viewPlan ? viewPlan.GenLevel?.Id : null;
+            var levelId = floorPlanView is ViewPlan viewPlan ? viewPlan.GenLevel?.Id : null;
             // Non-plan views and plans with no level skip the level filter, so every intersecting
             // element in the view is returned.
             if (levelId != null && levelId != ElementId.InvalidElementId)
@@ -49,8 +47,7 @@ namespace AnnoPro
             }
 
             // Returns an empty list, not null, when nothing intersects.
-            IList<Element> elements = collector.ToElements();
-            return elements;
+            return collector.ToElements();
         }
 
         /// <summary>
@@ -193,7 +190,7 @@ namespace AnnoPro
                 "Please select a scope box");
 
             // get selected element
-            var selectedElement = doc.GetElement(scopeBoxRef as Reference);
+            var selectedElement = doc.GetElement(scopeBoxRef);
             // A null GetElement result falls to the exception below.
             if (selectedElement is Element scopeBox)
             {

@@ -56,7 +56,7 @@ namespace AnnoPro
                 if (useScopeBox)
                 {
                     Element activeScopeBox = SelectionService.GetActiveScopeBox(uidoc, doc);
-                    selectedElems = SpotElevCmd.CollectInScopeBox(doc, view, activeScopeBox);
+                    selectedElems = CollectInScopeBox(doc, view, activeScopeBox);
                 }
                 else
                 {
@@ -123,13 +123,13 @@ namespace AnnoPro
                         double cy = (bbox.Min.Y + bbox.Max.Y) / 2;
 
                         bool isDoorWindow = elem.Category != null &&
-                            ((BuiltInCategory)elem.Category.BuiltInCategory == BuiltInCategory.OST_Doors ||
-                             (BuiltInCategory)elem.Category.BuiltInCategory == BuiltInCategory.OST_Windows);
+                            (elem.Category.BuiltInCategory == BuiltInCategory.OST_Doors ||
+                             elem.Category.BuiltInCategory == BuiltInCategory.OST_Windows);
                         bool isFloor = elem.Category != null &&
-                            (BuiltInCategory)elem.Category.BuiltInCategory == BuiltInCategory.OST_Floors;
+                            elem.Category.BuiltInCategory == BuiltInCategory.OST_Floors;
                         bool isWallOrFraming = elem.Category != null &&
-                            ((BuiltInCategory)elem.Category.BuiltInCategory == BuiltInCategory.OST_Walls ||
-                             (BuiltInCategory)elem.Category.BuiltInCategory == BuiltInCategory.OST_StructuralFraming);
+                            (elem.Category.BuiltInCategory == BuiltInCategory.OST_Walls ||
+                             elem.Category.BuiltInCategory == BuiltInCategory.OST_StructuralFraming);
 
                         var topRefs = new List<Reference>();
                         var botRefs = new List<Reference>();
@@ -182,10 +182,9 @@ namespace AnnoPro
                     tx.Commit();
                 }
 
-                string distMsg = "Spot Elevation";
                 // The element count is the number remaining after occlusion filtering, not the
                 // number originally selected.
-                TaskDialog.Show(distMsg, $"{spotsPlaced} spot elevation{(spotsPlaced == 1 ? "" : "s")} placed on {selectedElems.Count} element{(selectedElems.Count == 1 ? "" : "s")}.");
+                TaskDialog.Show("Spot Elevation", $"{spotsPlaced} spot elevation{(spotsPlaced == 1 ? "" : "s")} placed on {selectedElems.Count} element{(selectedElems.Count == 1 ? "" : "s")}.");
                 return Result.Succeeded;
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
@@ -407,7 +406,7 @@ namespace AnnoPro
             /// compared by long.
             /// </summary>
             public bool AllowElement(Element elem) =>
-                elem?.Category != null && _cats.Contains((long)elem.Category.Id.Value);
+                elem?.Category != null && _cats.Contains(elem.Category.Id.Value);
 
             /// <summary>
             /// Returning false means only whole elements can be picked, never faces or edges.

@@ -198,8 +198,6 @@ namespace AnnoPro
                 }
             }
 
-            // Get the references of the wall that are perpendicular to the line
-            List<Reference> references = new();
             Line lineCurve = modelLine.GeometryCurve as Line;
             XYZ lineVector = lineCurve.Direction;
 
