@@ -86,7 +86,7 @@ namespace AnnoPro
                 AddPanelButtons(floorPanel,   panelButtons[floorPanel],   uiService, assemblyPath);
                 AddPanelButtons(sectionPanel, panelButtons[sectionPanel], uiService, assemblyPath);
 
-                // --- Scope Box toggle with bon/off icon + combobox slideout on right ---
+                // --- Scope Box toggle with on/off icon + combobox slideout on right ---
                 PushButtonData scopeBoxData = new PushButtonData(
                     "ToggleScopeBoxMode",
                     "Scope Box\n OFF",

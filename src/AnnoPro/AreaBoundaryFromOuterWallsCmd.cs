@@ -24,7 +24,7 @@ namespace AnnoPro
         {
             try
             {
-                App.NavigateSettingsTo(0);
+                App.NavigateSettingsTo(SettingsPage.General);
                 UIDocument   uidoc   = commandData.Application.ActiveUIDocument;
                 Document     doc     = uidoc.Document;
                 Autodesk.Revit.DB.View view = doc.ActiveView;

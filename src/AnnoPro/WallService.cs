@@ -57,7 +57,7 @@ namespace AnnoPro
              {
               return references;
              }
-            // Step 3: Check if the line intersects the wall's bounding area
+            // Check if the line intersects the wall's bounding area
             BoundingBoxXYZ wallBBox = wall.get_BoundingBox(null);
             if (wallBBox == null)
             {
@@ -103,7 +103,7 @@ namespace AnnoPro
         {
             List<Reference> references = new();
 
-            // Step 1: Check that the ModelLine is a straight line
+            // Check that the ModelLine is a straight line
             Curve lineCurve = modelLine.GeometryCurve;
             XYZ lineVector = null;
 
@@ -116,7 +116,7 @@ namespace AnnoPro
                 TaskDialog.Show("Error", "The line is not a straight line.");
                 return references;
             }
-            // Step 2: Check if the mullion intersects the line's bounding area
+            // Check if the mullion intersects the line's bounding area
             BoundingBoxXYZ mullionBBox = mullion.get_BoundingBox(null);
             // This cheap box test runs before the geometry is built, so mullions far from the line
             // are rejected early.
