@@ -161,17 +161,17 @@ internal static class FamilyInstanceService
         // Test rays in both directions along the line
         var testDirections = new[] { lineDirection, -lineDirection };
 
-        foreach (var perpDir in testDirections)
+        foreach (var rayDir in testDirections)
         {
             // The origin starts 5 ft behind the bounding-box centre opposite to the ray, so each
             // ray comes in from outside and hits a near face; an element wider than 10 ft along
             // the line may be entered from inside.
             var origin = new XYZ(
-                center.X - perpDir.X * 5.0,
-                center.Y - perpDir.Y * 5.0,
+                center.X - rayDir.X * 5.0,
+                center.Y - rayDir.Y * 5.0,
                 centerZ);
 
-            var refResult = intersector.FindNearest(origin, perpDir);
+            var refResult = intersector.FindNearest(origin, rayDir);
             if (refResult?.GetReference() == null)
                 continue;
 
@@ -246,14 +246,14 @@ internal static class FamilyInstanceService
         // Test rays in both directions along the line
         var testDirections = new[] { lineDirection, -lineDirection };
 
-        foreach (var perpDir in testDirections)
+        foreach (var rayDir in testDirections)
         {
             var origin = new XYZ(
-                center.X - perpDir.X * 5.0,
-                center.Y - perpDir.Y * 5.0,
+                center.X - rayDir.X * 5.0,
+                center.Y - rayDir.Y * 5.0,
                 centerZ);
 
-            var refResult = intersector.FindNearest(origin, perpDir);
+            var refResult = intersector.FindNearest(origin, rayDir);
             if (refResult?.GetReference() == null)
                 continue;
 
